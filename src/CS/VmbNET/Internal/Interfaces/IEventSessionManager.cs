@@ -1,0 +1,9 @@
+using VmbNET.Internal.Events;
+
+namespace VmbNET.Internal;
+
+internal interface IEventSessionManager<TEventArgs>
+{
+    void StartSession(EventProxy<TEventArgs> eventProxy);
+    void StopSession();
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace VmbNET.Internal;
+
+internal interface IInterfaceByHandleProvider
+{
+    public IInterface GetInterface(IntPtr handle);
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace VmbNET.Internal;
+
+internal interface IModuleCacheProvider<out TModule>
+{
+    public IReadOnlyList<TModule> GetAllModulesFromUpdatedCache();
+    public TModule GetModuleFromMaybeUpdatedCache(string moduleId);
+}

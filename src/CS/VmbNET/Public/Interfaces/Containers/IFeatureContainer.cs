@@ -1,0 +1,7 @@
+namespace VmbNET;
+
+public interface IFeatureContainer
+{
+    public object Features { get; }
+
+}

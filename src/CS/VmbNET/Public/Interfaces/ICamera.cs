@@ -1,0 +1,7 @@
+namespace VmbNET;
+
+public interface ICamera : ICameraInfo
+{
+    public IOpenCamera Open();
+    public IOpenCamera Open(ICameraInfo.AccessModeValue accessMode);
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace VmbNET
+{
+    public interface IAcquisition : IDisposable
+    {
+        public void Stop();
+    }
+}

@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+using VmbNET.Internal;
+
+namespace VmbNET
+{
+    public interface IRawFeature : IFeature
+    {
+        public List<byte> Value
+        {
+            get;
+            set;
+        }
+        public uint MaximumSize
+        {
+            get;
+        }
+    }
+}
