@@ -13,7 +13,7 @@ internal partial class FrameHandler : IFrameHandler, IDisposable
     private readonly IOpenCamera _openCamera;
     private readonly Stream _stream;
     private IntPtr _vmbCFramePtr;
-    private readonly Frame _frame;
+    private Frame? _frame;
 
     private Action<Frame, IOpenCamera, IStream> _frameReceiveCallback;
     private GCHandle _frameCallbackHandle;

@@ -423,7 +423,7 @@ namespace VmbNET
                 {
                     _bufferSize = bufferSize;
                     _frameBufferPool?.Dispose();
-                    _frameBufferPool = new FrameBufferPool(_bufferCount, _bufferSize, IFrameConverter.Logger);
+                    _frameBufferPool = new SingleUseFrameBufferPool(_bufferCount, _bufferSize, 1, IFrameConverter.Logger);
                     _frameBufferPoolEnumerator = _frameBufferPool.GetEnumerator();
                 }
 
@@ -693,7 +693,7 @@ namespace VmbNET
                     frame.Height / heightReductionFactor,
                     ref image));
 
-                _logger?.LogDebug($"Transforming from image with info:\n" + image.ToIndentedString());
+                _logger?.LogDebug($"Transforming from image with info:\n" + image.ToIndentedString(0));
 
                 return image;
             }
@@ -795,7 +795,7 @@ namespace VmbNET
                     throw new VmbNETException(_logger, "Problem in VmbImageTransform");
                 }
 
-                _logger?.LogDebug("Transformed image info:\n" + transformedImage.ToIndentedString());
+                _logger?.LogDebug("Transformed image info:\n" + transformedImage.ToIndentedString(0));
 
                 _logger?.LogDebug("Using transform infos:\n" + string.Join(", \n", _transformInfos.Select((VmbTransformTypes.TransformInfo transformInfo) => transformInfo.ToString()).ToArray()));
 

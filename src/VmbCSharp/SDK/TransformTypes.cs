@@ -24,6 +24,16 @@ namespace VmbNET
             return string.Join(",\n" + new string(' ', (int)currentIndent), parts);
         }
 
+        /// <summary>
+        /// Status returned by VmbImageTransform functions, valued as <see cref="VmbErrorCode"/>.
+        /// </summary>
+        internal enum TransformStatus : int
+        {
+            Success = VmbErrorCode.Success,
+            BadParameter = VmbErrorCode.BadParameter,
+            NotImplemented = VmbErrorCode.NotImplemented
+        }
+
         internal struct TransformInfo
         {
             public TransformTypeValue TransformType;

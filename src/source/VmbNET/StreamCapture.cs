@@ -5,7 +5,6 @@ using System.Linq;
 
 namespace VmbNET
 {
-    using static Constants;
 
     internal class StreamCapture : IStreamCapture
     {
@@ -28,7 +27,7 @@ namespace VmbNET
             _bufferCount = (uint)frameBufferPool.Count;
             _frameIndex = 0;
             _frameHandlers = new List<IFrameHandler>();
-            frameBufferPool.ToList().ForEach(bufferInfo => _frameHandlers.Add(vmbCAdapter.CreateFrameHandler(vmbCAdapter, openCamera, _stream, bufferInfo.frame, bufferInfo.size, reuseFrameData, _logger)));
+            frameBufferPool.ToList().ForEach(bufferInfo => _frameHandlers.Add(vmbCAdapter.CreateFrameHandler(vmbCAdapter, openCamera, _stream, bufferInfo.Pointer, bufferInfo.Size, reuseFrameData, _logger)));
             _stream.SetFrameHandlers(_frameHandlers);
 
             try

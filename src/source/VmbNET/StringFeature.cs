@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 
 namespace VmbNET
 {
-    using static Constants;
 
     internal class StringFeature : Feature, IStringFeature
     {

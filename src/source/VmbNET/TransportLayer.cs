@@ -5,7 +5,6 @@ using System.Linq;
 
 namespace VmbNET
 {
-    using static Constants;
 
     internal class TransportLayer : ITransportLayer
     {

@@ -84,7 +84,7 @@ namespace VmbNET {
     /// <exception cref="ArgumentException">
     /// The specified index is out of bounds.
     /// </exception>
-    public (nint Address, uint BufferSize) this[int index] {
+    public (nint Pointer, uint Size) this[int index] {
       get {
         return (_buffers[index].Value, _bufferSize);
       }
@@ -115,7 +115,7 @@ namespace VmbNET {
     /// Gets the enumerator type to be used for enumerating this instance's
     ///   interface implementation.
     /// </summary>
-    public IEnumerator<(nint Address, uint BufferSize)> GetEnumerator() {
+    public IEnumerator<(nint Pointer, uint Size)> GetEnumerator() {
       return new FrameBufferPoolEnumerator(this);
     }
 

@@ -221,7 +221,7 @@ namespace VmbNET {
     public IStreamCapture? PrepareCapture(ICapturingModule.AllocationModeValue allocationMode, uint bufferCount) {
       switch(allocationMode) {
         case ICapturingModule.AllocationModeValue.AnnounceFrame:
-          return InternalPrepareCapture(new FrameBufferPool(bufferCount, PayloadSize, StreamAlignment, _logger), true);
+          return InternalPrepareCapture(new SingleUseFrameBufferPool(bufferCount, PayloadSize, StreamAlignment, _logger), true);
         case ICapturingModule.AllocationModeValue.AllocAndAnnounceFrame:
           return InternalPrepareCapture(bufferCount, true);
         default:

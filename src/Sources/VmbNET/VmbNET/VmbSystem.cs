@@ -50,7 +50,7 @@ namespace VmbNET
         private VmbSystem()
         {
             // Create the VmbC adapter if it doesn't exist yet
-            _vmbCAdapter ??= new VmbCAdapter(systemProvider: this, interfaceProvider: this, interfaceByHandleProvider: this, transportLayerCache : _transportLayerCache, IVmbSystem.Logger);
+            _vmbCAdapter ??= new VmbCAdapter(cameraCacheProvider: this, interfaceCacheProvider: this, interfaceByHandleProvider: this, transportLayerCache : _transportLayerCache, IVmbSystem.Logger);
 
             // Start VmbC.
             _vmbCAdapter.Startup(IVmbSystem.ConfigurationPaths);
@@ -78,11 +78,11 @@ namespace VmbNET
             // Create event proxies
             _interfaceListChangedEventProxy = new Lazy<EventProxy<InterfaceListEventArgs>>(() => new EventProxy<InterfaceListEventArgs>(new ModuleDiscoveryEventSessionManager<IInterface,InterfaceListEventArgs>(_systemHandle, _vmbCAdapter, "InterfaceDiscovery",
                 "EventInterfaceDiscovery", "EventInterfaceDiscoveryInterfaceID", "EventInterfaceDiscoveryType",
-                provider: this, new InterfaceListEventArgsCreator(), IVmbSystem.Logger),IVmbSystem.Logger));
+                moduleCacheProvider: this, new InterfaceListEventArgsCreator(), IVmbSystem.Logger),IVmbSystem.Logger));
 
             _cameraListChangedEventProxy = new Lazy<EventProxy<CameraListEventArgs>>(() => new EventProxy<CameraListEventArgs>(new ModuleDiscoveryEventSessionManager<ICamera, CameraListEventArgs>(_systemHandle, _vmbCAdapter, "CameraDiscovery",
                 "EventCameraDiscovery", "EventCameraDiscoveryCameraID", "EventCameraDiscoveryType",
-                provider: this, new CameraListEventArgsCreator(), IVmbSystem.Logger),IVmbSystem.Logger));
+                moduleCacheProvider: this, new CameraListEventArgsCreator(), IVmbSystem.Logger),IVmbSystem.Logger));
 
             // Create lazy VmbC version
             _vmbCVersion = new Lazy<string>(() => VmbCAdapter.VersionQuery);

@@ -1,4 +1,3 @@
-using VmbNET.Internal.Events;
 
 namespace VmbNET.Internal;
 

@@ -2,6 +2,6 @@ namespace VmbNET;
 
 public interface IFeatureContainer
 {
-    public object Features { get; }
+    public dynamic Features { get; }
 
 }
