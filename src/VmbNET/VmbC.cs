@@ -1998,6 +1998,11 @@ namespace VmbNET
                 reflectedFeature.SetProperty(nameof(IFeature.IsStreamable), vmbFeatureInfo.isStreamable, typeof(bool));
                 reflectedFeature.SetProperty(nameof(IFeature.PollingTime), vmbFeatureInfo.pollingTime, typeof(uint));
                 reflectedFeature.SetProperty("Handle", handle, typeof(IntPtr));
+                if (vmbFeatureInfo.featureDataType is IFeature.TypeValue.Int or IFeature.TypeValue.Float)
+                {
+                    reflectedFeature.SetProperty(nameof(IIntFeature.Unit), GetAnsiString(vmbFeatureInfo.unit), typeof(String));
+                    reflectedFeature.SetProperty(nameof(IIntFeature.Representation), GetAnsiString(vmbFeatureInfo.representation), typeof(String));
+                }
                 return reflectedFeature;
             });
 

@@ -128,7 +128,7 @@ namespace VmbNET
             {
                 _logger?.LogDebug($"Disposing StreamCapture instance. Context count: {_stream.StreamCaptureContextCounter}, stream handle: {_stream.Handle}");
 
-                if (--_stream.StreamCaptureContextCounter == 0)
+                if (!_disposed && --_stream.StreamCaptureContextCounter == 0)
                 {
                     TearDown();
                     GC.SuppressFinalize(this);

@@ -53,7 +53,17 @@ namespace VmbNET
             _vmbCAdapter ??= new VmbCAdapter(cameraCacheProvider: this, interfaceCacheProvider: this, interfaceByHandleProvider: this, transportLayerCache : _transportLayerCache, IVmbSystem.Logger);
 
             // Start VmbC.
-            _vmbCAdapter.Startup(IVmbSystem.ConfigurationPaths);
+            try
+            {
+                _vmbCAdapter.Startup(IVmbSystem.ConfigurationPaths);
+            }
+            catch
+            {
+                // Not started: drop the adapter made for this instance and keep the finalizer from shutting down
+                _vmbCAdapter = null;
+                GC.SuppressFinalize(this);
+                throw;
+            }
 
             // However, at this point we haven't updated the transport layer cache so it won't contain the actual info of the layers
 
@@ -105,10 +115,11 @@ namespace VmbNET
         {
             using (new LockGuard(_systemLock))
             {
-                if (_contextCounter++ == 0)
+                if (_contextCounter == 0)
                 {
                     _instance = new VmbSystem();
                 }
+                _contextCounter++;
 
                 IVmbSystem.Logger?.LogDebug($"Returning VmbSystem instance. Context count: {_contextCounter}");
 
