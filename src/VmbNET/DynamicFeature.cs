@@ -8,14 +8,15 @@ namespace VmbNET;
 /// The dynamic face of a feature over its lazily built <see cref="ReflectedObject"/>: a cast gives the
 /// feature object or its value, a member read a deferred property getter (or the <c>Changed</c> event),
 /// a member write sets the property and a call gives a deferred method invoker.
+/// Public and sealed, so that the runtime binder of a user's cast to a feature interface finds no reference conversion and calls <see cref="TryConvert"/>.
 /// </summary>
-internal class DynamicFeature : DynamicObject
+public sealed class DynamicFeature : DynamicObject
 {
     private readonly Lazy<ReflectedObject> _reflectedObject;
 
     private readonly ILogger? _logger;
 
-    public DynamicFeature(Func<ReflectedObject?> initializer, ILogger? logger)
+    internal DynamicFeature(Func<ReflectedObject?> initializer, ILogger? logger)
     {
         _reflectedObject = new(() => initializer() ?? throw new VmbNETException(_logger, $"No such feature: {Name}"), true);
         _logger = logger;

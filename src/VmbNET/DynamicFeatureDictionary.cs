@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace VmbNET;
 
-internal class DynamicFeatureDictionary : DynamicObject
+public sealed class DynamicFeatureDictionary : DynamicObject
 {
     private readonly IReadOnlyDictionary<string, DynamicFeature> _featureDictionary;
     private readonly Lazy<Dictionary<string, PropertyInfo>> _featureDictionaryProperties;

@@ -346,7 +346,7 @@ internal class OpenCamera : IOpenCamera
             _logger?.LogDebug(
                 $"Disposing OpenCamera instance with context count: {_camera.OpenCameraContextCounter}, camera ID: {IdExtended ?? Id}");
 
-            if (--_camera.OpenCameraContextCounter == 0)
+            if (!_disposed && --_camera.OpenCameraContextCounter == 0)
             {
                 Close();
                 GC.SuppressFinalize(this);

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VmbNET.Tests;
@@ -68,6 +69,7 @@ public class FeatureTests
         Assert.Equal((8L, 640L, 8L), (width.Minimum, width.Maximum, width.Increment));
         Assert.Equal(("px", "Linear"), (width.Unit, width.Representation));
         Assert.False(width.HasValidValues);
+        cam.Features.Width = 320;
         cam.Features.OffsetX = 64;
         Assert.Equal(576L, width.Maximum);
 
@@ -139,14 +141,14 @@ public class FeatureTests
     }
 
     [Fact]
-    public void CommandsRunAndReportWhenDone()
+    public async Task CommandsRunAndReportWhenDone()
     {
         using var system = IVmbSystem.Startup();
         using var cam = system.OpenCameraByID("DEV_MONO_1");
         cam.Features.AcquisitionMode = "SingleFrame";
 
         var start = (ICommandFeature)cam.Features.AcquisitionStart;
-        Assert.True(start.Run(TimeSpan.FromSeconds(5)).Wait(TimeSpan.FromSeconds(10)));
+        await start.Run(TimeSpan.FromSeconds(5));
         Assert.True(start.IsDone);
         ((ICommandFeature)cam.Features.AcquisitionStop).Run();
     }

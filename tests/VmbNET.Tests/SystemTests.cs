@@ -29,6 +29,7 @@ public class SystemTests
         var system = IVmbSystem.Startup();
         IVmbSystem.Startup();
         system.Shutdown();
+        system.Dispose();
 
         using var restarted = IVmbSystem.Startup();
         Assert.NotSame(system, restarted);
@@ -207,11 +208,14 @@ public class SystemTests
         Assert.Equal(640L, (long)first.Features.Width);
         first.Dispose();
 
-        using var reopened = camera.Open();
+        var reopened = camera.Open();
         Assert.NotSame(first, reopened);
         reopened.Close();
         using var again = camera.Open();
-        Assert.Equal(2u, system.OpenCameraByID("DEV_COLOR_2").StreamCount);
+        reopened.Dispose();
+        Assert.Equal(640L, (long)again.Features.Width);
+        using var color = system.OpenCameraByID("DEV_COLOR_2");
+        Assert.Equal(2u, color.StreamCount);
     }
 
     [Fact]

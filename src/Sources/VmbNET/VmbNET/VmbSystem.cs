@@ -499,7 +499,7 @@ namespace VmbNET
             using (new LockGuard(_systemLock))
             {
                 IVmbSystem.Logger?.LogDebug($"Disposing VmbSystem instance. Context count: {_contextCounter}");
-                if (--_contextCounter == 0)
+                if (!_disposed && --_contextCounter == 0)
                 {
                     Shutdown();
                     _instance = null;
