@@ -11,6 +11,14 @@ public class AcquisitionTests
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
 
+    private static IOpenCamera OpenSmall(IVmbSystem system)
+    {
+        var cam = system.OpenCameraByID("DEV_MONO_1");
+        cam.Features.Width = 32;
+        cam.Features.Height = 16;
+        return cam;
+    }
+
     private static void AssertMono8(IFrame frame)
     {
         Assert.Equal(IFrame.FrameStatusValue.Completed, frame.FrameStatus);
@@ -18,7 +26,7 @@ public class AcquisitionTests
         var data = StubPattern.Data(frame, 1);
         for (int y = 0; y < frame.Height; y++)
             for (int x = 0; x < frame.Width; x++)
-                Assert.Equal(StubPattern.Mono8(x, y, frame.Id), data[y * frame.Width + x]);
+                Assert.Equal(StubPattern.Mono8(x + (int)frame.OffsetX, y + (int)frame.OffsetY, frame.Id), data[y * frame.Width + x]);
     }
 
     [Fact]
@@ -28,16 +36,18 @@ public class AcquisitionTests
         using var cam = system.OpenCameraByID("DEV_MONO_1");
         cam.Features.Width = 64;
         cam.Features.Height = 32;
+        cam.Features.OffsetX = 8;
+        cam.Features.OffsetY = 2;
 
         using var frame = cam.AcquireSingleImage(Timeout);
-        Assert.Equal((64u, 32u), (frame.Width, frame.Height));
+        Assert.Equal((64u, 32u, 8u, 2u), (frame.Width, frame.Height, frame.OffsetX, frame.OffsetY));
         Assert.Equal(IFrame.PayloadTypeValue.Image, frame.PayloadType);
         AssertMono8(frame);
 
         cam.Features.Width = 128;
         using var second = cam.AcquireSingleImage(ICapturingModule.AllocationModeValue.AllocAndAnnounceFrame, Timeout);
         Assert.Equal(128u, second.Width);
-        Assert.True(second.Id > frame.Id);
+        Assert.True(second.Id > frame.Id && second.Timestamp > frame.Timestamp);
         AssertMono8(second);
         AssertMono8(frame);
     }
@@ -48,9 +58,7 @@ public class AcquisitionTests
     public void MultipleImagesAreDistinctFrames(ICapturingModule.AllocationModeValue allocationMode)
     {
         using var system = IVmbSystem.Startup();
-        using var cam = system.OpenCameraByID("DEV_MONO_1");
-        cam.Features.Width = 32;
-        cam.Features.Height = 16;
+        using var cam = OpenSmall(system);
 
         using var frames = cam.AcquireMultipleImages(3, allocationMode, Timeout);
         Assert.Equal(3, frames.Count);
@@ -67,9 +75,7 @@ public class AcquisitionTests
     public void ContinuousAcquisitionRequeuesDisposedFrames()
     {
         using var system = IVmbSystem.Startup();
-        using var cam = system.OpenCameraByID("DEV_MONO_1");
-        cam.Features.Width = 32;
-        cam.Features.Height = 16;
+        using var cam = OpenSmall(system);
         var ids = new ConcurrentQueue<ulong>();
         EventHandler<FrameReceivedEventArgs> handler = (_, args) =>
         {
@@ -102,9 +108,7 @@ public class AcquisitionTests
     public void AFrameKeptByTheHandlerIsRequeuedWhenDisposed()
     {
         using var system = IVmbSystem.Startup();
-        using var cam = system.OpenCameraByID("DEV_MONO_1");
-        cam.Features.Width = 32;
-        cam.Features.Height = 16;
+        using var cam = OpenSmall(system);
         IFrame? kept = null;
         var buffers = new ConcurrentQueue<IntPtr>();
         cam.FrameReceived += (_, args) =>
@@ -134,9 +138,7 @@ public class AcquisitionTests
     public void ManualCaptureWaitsForFrameAfterFrame()
     {
         using var system = IVmbSystem.Startup();
-        using var cam = system.OpenCameraByID("DEV_MONO_1");
-        cam.Features.Width = 32;
-        cam.Features.Height = 16;
+        using var cam = OpenSmall(system);
         var captures = new Func<IStreamCapture>[]
         {
             () => cam.PrepareCapture(),
@@ -199,9 +201,7 @@ public class AcquisitionTests
     public void ChunkDataDescribesItsFrame()
     {
         using var system = IVmbSystem.Startup();
-        using var cam = system.OpenCameraByID("DEV_MONO_1");
-        cam.Features.Width = 32;
-        cam.Features.Height = 16;
+        using var cam = OpenSmall(system);
         cam.Features.ChunkModeActive = true;
 
         using (var capture = cam.PrepareCapture())
