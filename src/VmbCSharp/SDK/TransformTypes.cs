@@ -29,9 +29,7 @@ namespace VmbNET
         /// </summary>
         internal enum TransformStatus : int
         {
-            Success = VmbErrorCode.Success,
-            BadParameter = VmbErrorCode.BadParameter,
-            NotImplemented = VmbErrorCode.NotImplemented
+            Success = VmbErrorCode.Success
         }
 
         internal struct TransformInfo
