@@ -364,7 +364,7 @@ namespace VmbNET
                 {
                     if (j != nextIndex++)
                     {
-                        throw new VmbNETException(_logger, $"No frame index equal to {nextIndex} is present in the pixel pattern.");
+                        throw new VmbNETException(_logger, $"No frame index equal to {nextIndex - 1} is present in the pixel pattern.");
                     }
                 }
 

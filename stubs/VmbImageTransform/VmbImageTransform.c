@@ -13,17 +13,25 @@
  * Formulas (v = mono sample with N used bits, masked to N bits):
  *   mono -> Mono8:  v >> (N-8);        mono -> Mono16: v << (16-N)
  *   mono -> colour: R = G = B = v >> (N-8), alpha 255
- *   Bayer (every debayer mode 0..4 alike): the 2x2 cell at (x&~1, y&~1), clamped at the right/bottom
- *     edge, gives R = its red sample, G = (green1 + green2) / 2 (integer division), B = its blue sample.
+ *   Bayer, Mode2x2 (also without a debayer info): the 2x2 cell at (x&~1, y&~1), clamped at the
+ *     right/bottom edge, gives R = its red sample, G = (green1 + green2) / 2 (integer division), B = its
+ *     blue sample.
+ *   Bayer, Mode3x3: the pixel's own colour is its sample; each other colour is the mean, rounded to
+ *     nearest, of that colour's samples in the pixel's 3x3 neighbourhood (those inside the image; 0 if none).
+ *   Bayer, ModeLCAA, ModeLCAAV, ModeYUV422: the maker's own algorithms, not reproduced here; they give
+ *     Mode3x3's result.
  *   colour (incl. Bayer) -> mono: Y = (77*R + 150*G + 29*B + 128) >> 8; Mono16 gets Y << 8
  *   colour -> colour: channels reordered; alpha copied from an alpha source, else 255.
- *   Then, for colour output only, in this order whatever the order of the transform infos:
- *     colour correction: (R',G',B') = M x (R,G,B), M row-major, rounded to nearest, clamped to 0..255
- *     gamma:             c' = round(255 * pow(c/255, 1/gamma)), gamma > 0
+ *   Then, in this order whatever the order of the transform infos:
+ *     colour correction (colour output only): (R',G',B') = M x (R,G,B), M row-major, rounded to nearest,
+ *                        clamped to 0..255
+ *     gamma (every output): c' = round(max * pow(c/max, 1/gamma)), gamma > 0, max = 255 for 8-bit
+ *                        channels and 65535 for Mono16
  *   Transform types Offset, Gain and unknown ones: NotImplemented. None is ignored.
  * Deinterlacing (Mono8, Mono10..16): a 2x2 pattern of frame indices; destination i gets, for every 2x2
  *   cell in row-major order, the cell's pixels whose index is i (row-major inside the cell); its width
- *   becomes k*(w/2) where k is how often i occurs in the pattern, its height h/2.
+ *   becomes k*(w/2) where k is how often i occurs in the pattern, its height h/2. An index that occurs
+ *   more than twice is refused (BadParameter): the caller gives each destination two quarter images.
  * Version: 1.0.0.0, stored with the major number in the lowest byte (0x00000001).
  * Return codes: 0 success, -7 BadParameter, -17 NotImplemented.
  */
@@ -187,6 +195,12 @@ int32_t VmbSetImageInfoFromInputParameters(uint32_t inputPixelFormat, uint32_t w
     return rc;
 }
 
+static unsigned gamma_apply(unsigned c, unsigned max, float gamma)
+{
+    double v = floor(max * pow((double)c / max, 1.0 / gamma) + 0.5);
+    return (unsigned)(v < 0.0 ? 0.0 : v > max ? max : v);
+}
+
 static uint8_t clamp_round(float x)
 {
     if (!(x > 0.0f)) /* also catches NaN */
@@ -205,6 +219,8 @@ int32_t VmbImageTransform(const VmbImage *src, VmbImage *dst, const VmbTransform
     const Fmt *sf, *df;
     const float *matrix = NULL;
     int haveGamma = 0;
+    uint32_t debayerMode = 0;
+    float gamma = 1.0f;
     uint8_t gammaLut[256];
 
     if (!src || !dst || !src->buffer || !dst->buffer || (count && !infos))
@@ -217,23 +233,21 @@ int32_t VmbImageTransform(const VmbImage *src, VmbImage *dst, const VmbTransform
         case T_NONE:
             break;
         case T_DEBAYER:
-            if (infos[i].parameter.debayerMode > 4)
+            debayerMode = infos[i].parameter.debayerMode;
+            if (debayerMode > 4)
                 return VMB_BAD_PARAM;
-            break; /* all modes handled the same way */
+            break;
         case T_MATRIX:
             matrix = infos[i].parameter.matrix;
             break;
-        case T_GAMMA: {
-            float g = infos[i].parameter.gamma;
-            if (!(g > 0.0f))
+        case T_GAMMA:
+            gamma = infos[i].parameter.gamma;
+            if (!(gamma > 0.0f))
                 return VMB_BAD_PARAM;
-            for (int c = 0; c < 256; c++) {
-                double v = floor(255.0 * pow(c / 255.0, 1.0 / g) + 0.5);
-                gammaLut[c] = (uint8_t)(v < 0.0 ? 0.0 : v > 255.0 ? 255.0 : v);
-            }
+            for (unsigned c = 0; c < 256; c++)
+                gammaLut[c] = (uint8_t)gamma_apply(c, 255, gamma);
             haveGamma = 1;
             break;
-        }
         default: /* Offset, Gain, unknown */
             return VMB_NOT_IMPL;
         }
@@ -249,7 +263,7 @@ int32_t VmbImageTransform(const VmbImage *src, VmbImage *dst, const VmbTransform
     const uint8_t *s8 = (const uint8_t *)src->buffer;
     uint8_t *d8 = (uint8_t *)dst->buffer;
 
-    if (sf == df && (count == 0 || !df->target || df->layout == L_MONO)) {
+    if (sf == df && !haveGamma && (count == 0 || !df->target || df->layout == L_MONO)) {
         memmove(d8, s8, n * (sf->bpp / 8));
         return VMB_OK;
     }
@@ -270,17 +284,25 @@ int32_t VmbImageTransform(const VmbImage *src, VmbImage *dst, const VmbTransform
 
             if (srcMono) {
                 v = (sbytes == 1 ? sp[0] : (unsigned)(sp[0] | (sp[1] << 8))) & mask;
-                if (dstMono) {
-                    if (dbytes == 1) {
-                        dp[0] = (uint8_t)(v >> (used - 8));
-                    } else {
-                        unsigned o = v << (16 - used);
-                        dp[0] = (uint8_t)o;
-                        dp[1] = (uint8_t)(o >> 8);
-                    }
-                    continue;
-                }
                 r = g = b = v >> (used - 8);
+            } else if (sf->layout == L_RAW && debayerMode != 0) {
+                unsigned ri = bayer_r[sf->bayer & 3], bi = bayer_b[sf->bayer & 3];
+                unsigned sum[3] = {0, 0, 0}, cnt[3] = {0, 0, 0}, rgb[3];
+                for (int dy = -1; dy <= 1; dy++)
+                    for (int dx = -1; dx <= 1; dx++) {
+                        int64_t nx = (int64_t)x + dx, ny = (int64_t)y + dy;
+                        if (nx < 0 || ny < 0 || nx >= w || ny >= h)
+                            continue;
+                        unsigned p = (unsigned)((ny & 1) * 2 + (nx & 1));
+                        unsigned c = p == ri ? 0 : p == bi ? 2 : 1;
+                        sum[c] += s8[(size_t)ny * w + nx];
+                        cnt[c]++;
+                    }
+                for (int c = 0; c < 3; c++)
+                    rgb[c] = cnt[c] ? (sum[c] + cnt[c] / 2) / cnt[c] : 0;
+                unsigned own = (y & 1) * 2 + (x & 1);
+                rgb[own == ri ? 0 : own == bi ? 2 : 1] = s8[idx];
+                r = rgb[0]; g = rgb[1]; b = rgb[2];
             } else if (sf->layout == L_RAW) {
                 uint32_t x0 = x & ~1u, y0 = y & ~1u;
                 uint32_t x1 = x0 + 1 < w ? x0 + 1 : x0, y1 = y0 + 1 < h ? y0 + 1 : y0;
@@ -304,11 +326,11 @@ int32_t VmbImageTransform(const VmbImage *src, VmbImage *dst, const VmbTransform
             }
 
             if (dstMono) {
-                unsigned yv = (77 * r + 150 * g + 29 * b + 128) >> 8;
+                unsigned m = srcMono ? v << (16 - used) : ((77 * r + 150 * g + 29 * b + 128) >> 8) << 8;
                 if (dbytes == 1) {
-                    dp[0] = (uint8_t)yv;
+                    dp[0] = haveGamma ? gammaLut[m >> 8] : (uint8_t)(m >> 8);
                 } else {
-                    unsigned o = yv << 8;
+                    unsigned o = haveGamma ? gamma_apply(m, 65535, gamma) : m;
                     dp[0] = (uint8_t)o;
                     dp[1] = (uint8_t)(o >> 8);
                 }
@@ -353,6 +375,8 @@ int32_t VmbDeinterlaceImage(const VmbImage *src, const uint8_t *pattern, VmbImag
             return VMB_BAD_PARAM;
         if (occ[pattern[p]]++ == 0)
             distinct++;
+        if (occ[pattern[p]] > 2)
+            return VMB_BAD_PARAM;
     }
     if (distinct != count)
         return VMB_BAD_PARAM;

@@ -36,17 +36,19 @@ public class ConversionTests
     }
 
     [Fact]
-    public void BayerFramesAreDebayeredIntoAPoolsBuffers()
+    public void BayerFramesAreDebayeredByTheModeIntoAPoolsBuffers()
     {
         using var system = IVmbSystem.Startup();
         using var frame = Acquire(system, "DEV_COLOR_2", "BayerRG8", 16, 8);
         var pool = new SingleUseFrameBufferPool(2, 16 * 8 * 3, 1, null);
-        using var converter = IFrameConverter.Create("RGB8", pool).SetDebayerMode(IFrameConverter.DebayerModeValue.Mode3x3);
+        using var converter = IFrameConverter.Create("RGB8", pool).SetDebayerMode(IFrameConverter.DebayerModeValue.Mode2x2);
 
         var converted = converter.Convert(frame);
         Assert.Equal(IFrame.PixelFormatValue.RGB8, converted.PixelFormat);
         Assert.Contains(converted.ImageData, pool.Select(buffer => buffer.Pointer));
-        var data = StubPattern.Data(converted, 3);
+        var cells = StubPattern.Data(converted, 3);
+        var interpolated = StubPattern.Data(converter.SetDebayerMode(IFrameConverter.DebayerModeValue.Mode3x3).Convert(frame), 3);
+        static int Colour(int x, int y) => (x % 2, y % 2) switch { (0, 0) => 0, (1, 1) => 2, _ => 1 };
         for (int y = 0; y < 8; y++)
             for (int x = 0; x < 16; x++)
             {
@@ -57,7 +59,16 @@ public class ConversionTests
                     (byte)((StubPattern.Rgb8(x0 + 1, y0, frame.Id).G + StubPattern.Rgb8(x0, y0 + 1, frame.Id).G) / 2),
                     StubPattern.Rgb8(x0 + 1, y0 + 1, frame.Id).B,
                 };
-                Assert.Equal(expected, data.Skip((y * 16 + x) * 3).Take(3));
+                Assert.Equal(expected, cells.Skip((y * 16 + x) * 3).Take(3));
+
+                var neighbours = (from dy in new[] { -1, 0, 1 } from dx in new[] { -1, 0, 1 }
+                                  let nx = x + dx let ny = y + dy
+                                  where nx >= 0 && ny >= 0 && nx < 16 && ny < 8
+                                  select (Colour: Colour(nx, ny), Value: (int)StubPattern.BayerRG8(nx, ny, frame.Id))).ToList();
+                var bilinear = Enumerable.Range(0, 3).Select(colour => colour == Colour(x, y) ? StubPattern.BayerRG8(x, y, frame.Id)
+                    : (byte)((neighbours.Where(n => n.Colour == colour).Sum(n => n.Value) + neighbours.Count(n => n.Colour == colour) / 2)
+                        / neighbours.Count(n => n.Colour == colour)));
+                Assert.Equal(bilinear, interpolated.Skip((y * 16 + x) * 3).Take(3));
             }
     }
 
@@ -87,6 +98,11 @@ public class ConversionTests
         converter.SetColorCorrectionMatrix3x3(new float[,] { { 1, 0, 0 }, { 0, 1, 0 }, { 0, 0, 1 } }).SetGammaCorrection(2.0f);
         var corrected = StubPattern.Data(converter.Convert(frame), 3);
         Assert.Equal(source.Select(value => (byte)Math.Round(255 * Math.Pow(value / 255.0, 0.5))), corrected);
+
+        using var monoFrame = Acquire(system, "DEV_MONO_1", "Mono8", 32, 16);
+        using var mono = IFrameConverter.Create(IFrame.PixelFormatValue.Mono8, 1).SetGammaCorrection(2.0f);
+        Assert.Equal(StubPattern.Data(monoFrame, 1).Select(value => (byte)Math.Round(255 * Math.Pow(value / 255.0, 0.5))),
+            StubPattern.Data(mono.Convert(monoFrame), 1));
     }
 
     [Fact]
@@ -115,10 +131,17 @@ public class ConversionTests
         using var converter = IFrameConverter.Create(IFrame.PixelFormatValue.Mono8, 4);
 
         Assert.ThrowsAny<VmbNETException>(() => converter.SetDeinterlacingPixelPattern(new uint[,] { { 0, 1, 2 }, { 3, 4, 5 } }));
-        Assert.ThrowsAny<VmbNETException>(() => converter.SetDeinterlacingPixelPattern(new uint[,] { { 0, 1 }, { 3, 3 } }));
+        Assert.Equal("No frame index equal to 1 is present in the pixel pattern.",
+            Assert.ThrowsAny<VmbNETException>(() => converter.SetDeinterlacingPixelPattern(new uint[,] { { 0, 2 }, { 2, 3 } })).Message);
         Assert.ThrowsAny<VmbNETException>(() => converter.SetDeinterlacingPixelPattern(new uint[,] { { 1, 1 }, { 2, 2 } }));
         using var rgb = IFrameConverter.Create(IFrame.PixelFormatValue.RGB8, 4);
         Assert.ThrowsAny<VmbNETException>(() => rgb.SetDeinterlacingPixelPattern(new uint[,] { { 0, 1 }, { 2, 3 } }));
+
+        using var system = IVmbSystem.Startup();
+        using var frame = Acquire(system, "DEV_MONO_1", "Mono8", 32, 16);
+        converter.SetDeinterlacingPixelPattern(new uint[,] { { 0, 0 }, { 0, 1 } });
+        Assert.Equal("Attempted to deinterlace an image but some parameter is incorrect.",
+            Assert.ThrowsAny<VmbNETException>(() => converter.Convert(frame, 0)).Message);
     }
 
     [Fact]
