@@ -15,6 +15,12 @@
  *             (x even, y even) R, (x odd, y even) G, (x even, y odd) G, (x odd, y odd) B.
  * With ChunkModeActive, 24 bytes follow the image: uint64 frame id, uint64 timestamp (monotonic ns),
  * uint32 width, uint32 height, all little endian.
+ * Settings files: plain XML, <Settings> holding a <Feature Name="...">value</Feature> per persisted
+ * feature of the handle's module. On an open camera's handle, modulePersistFlags adds its transport
+ * layer, interface, local device and streams (TransportLayer, Interface, LocalDevice, Streams), each
+ * under <Module Name="TransportLayer|Interface|LocalDevice|StreamN">, and loading restores only the
+ * marked modules that its own flags name; RemoteDevice is the camera itself. Other handles save and
+ * load their own module only.
  *
  * Extra test export (a stand-in for a cable):
  *   int32_t VmbStubSetPlugged(const char* moduleId, VmbBool_t plugged)
@@ -1377,6 +1383,35 @@ static void xfeat(FILE *o, Module *m, int f, int idx)
   fputs("</Feature>\n", o);
 }
 
+/* the modules of an open camera that take part in its settings by modulePersistFlags: mark, flag, module */
+static const char *const MARKS[5] = {"TransportLayer", "Interface", "LocalDevice", "Stream0", "Stream1"};
+static Module *part(Module *m, int n, uint32_t *flag)
+{
+  static const uint32_t flags[5] = {0x01, 0x02, 0x08, 0x10, 0x10};
+  Cam *c = m->cam;
+  if (m->k != K_CAM || n >= 3 + c->cfg->ns) return NULL;
+  *flag = flags[n];
+  return n == 0 ? &S->tl[c->cfg->ifc] : n == 1 ? &S->ifc[c->cfg->ifc] : n == 2 ? &c->ld : &c->st[n - 3].m;
+}
+static void xmod(FILE *o, Module *m, uint32_t pt)
+{
+  for (int f = KF[m->k]; f < KE[m->k]; f++) {
+    if (D[f].sel || !keep(f, pt)) continue;
+    if (!issel(f)) {
+      xfeat(o, m, f, 0);
+      continue;
+    }
+    int c;
+    ents(m, f, &c);
+    for (int i = 0; i < c; i++) {
+      fprintf(o, "  <Feature Name=\"%s\">%s</Feature>\n", D[f].name, ents(m, f, &c)[i].name);
+      for (int g = KF[m->k]; g < KE[m->k]; g++)
+        if (D[g].sel == f + 1 && keep(g, pt)) xfeat(o, m, g, i);
+    }
+    xfeat(o, m, f, 0);
+  }
+}
+
 API VmbError_t VmbSettingsSave(VmbHandle_t h, const char *path, const VmbFeaturePersistSettings_t *ps, uint32_t sz)
 {
   Module *m;
@@ -1386,22 +1421,15 @@ API VmbError_t VmbSettingsSave(VmbHandle_t h, const char *path, const VmbFeature
   if (!e && (!path || (ps && sz < sizeof *ps))) e = E_BadParam;
   if (!e && !(o = fopen(path, "w"))) e = E_IO;
   if (!e) {
-    uint32_t pt = ps ? ps->persistType : 2;
+    uint32_t pt = ps ? ps->persistType : 2, mods = ps ? ps->modulePersistFlags : 0, flag = 0;
     fputs("<?xml version=\"1.0\"?>\n<Settings>\n", o);
-    for (int f = KF[m->k]; f < KE[m->k]; f++) {
-      if (D[f].sel || !keep(f, pt)) continue;
-      if (!issel(f)) {
-        xfeat(o, m, f, 0);
-        continue;
-      }
-      int c;
-      ents(m, f, &c);
-      for (int i = 0; i < c; i++) {
-        fprintf(o, "  <Feature Name=\"%s\">%s</Feature>\n", D[f].name, ents(m, f, &c)[i].name);
-        for (int g = KF[m->k]; g < KE[m->k]; g++)
-          if (D[g].sel == f + 1 && keep(g, pt)) xfeat(o, m, g, i);
-      }
-      xfeat(o, m, f, 0);
+    xmod(o, m, pt);
+    for (int n = 0; n < 5; n++) {
+      Module *pm = part(m, n, &flag);
+      if (!pm || !(mods & flag)) continue;
+      fprintf(o, "  <Module Name=\"%s\">\n", MARKS[n]);
+      xmod(o, pm, pt);
+      fputs("  </Module>\n", o);
     }
     fputs("</Settings>\n", o);
     if (ferror(o)) e = E_IO;
@@ -1484,7 +1512,7 @@ API VmbError_t VmbSettingsLoad(VmbHandle_t h, const char *path, const VmbFeature
   Module *m;
   Ctx cx = {0};
   char *txt = NULL, **nm = NULL, **val = NULL;
-  int n = 0, cap = 0;
+  int n = 0, cap = 0, *sec = NULL, cur = -1;
   LOCK;
   VmbError_t e = getm(h, &m);
   UNLOCK;
@@ -1507,11 +1535,23 @@ API VmbError_t VmbSettingsLoad(VmbHandle_t h, const char *path, const VmbFeature
       if (!e && !(skipws(&p) && lit(&p, "<Settings>"))) e = E_Xml;
       while (!e) {
         skipws(&p);
-        if (lit(&p, "</Settings>")) {
+        if (cur < 0 && lit(&p, "</Settings>")) {
           if (skipws(&p) && *p) e = E_Xml;
           break;
         }
         char *a = NULL, *b = NULL;
+        if (cur < 0 && lit(&p, "<Module")) {
+          if (!skipws(&p) || !lit(&p, "Name=\"") || !(a = xtext(&p, '"')) || !lit(&p, "\"") || !(skipws(&p) && lit(&p, ">"))) e = E_Xml;
+          for (int s = 0; s < 5 && !e; s++)
+            if (!strcmp(a, MARKS[s])) cur = s;
+          if (cur < 0) e = E_Xml;
+          free(a);
+          continue;
+        }
+        if (cur >= 0 && lit(&p, "</Module>")) {
+          cur = -1;
+          continue;
+        }
         if (!lit(&p, "<Feature") || !skipws(&p) || !lit(&p, "Name=\"") || !(a = xtext(&p, '"')) ||
             !lit(&p, "\"") || !(skipws(&p) && lit(&p, ">")) || !(b = xtext(&p, '<')) || !lit(&p, "</Feature>")) {
           free(a), free(b), e = E_Xml;
@@ -1520,24 +1560,30 @@ API VmbError_t VmbSettingsLoad(VmbHandle_t h, const char *path, const VmbFeature
         if (n == cap) {
           cap = cap ? cap * 2 : 32;
           char **x = realloc(nm, cap * sizeof *x), **y = x ? realloc(val, cap * sizeof *y) : NULL;
+          int *z = y ? realloc(sec, cap * sizeof *z) : NULL;
           if (x) nm = x;
           if (y) val = y;
-          if (!x || !y) { free(a), free(b), e = E_Internal; break; }
+          if (z) sec = z;
+          if (!x || !y || !z) { free(a), free(b), e = E_Internal; break; }
         }
-        nm[n] = a, val[n++] = b;
+        sec[n] = cur, nm[n] = a, val[n++] = b;
       }
     }
   }
   if (!e) {
     uint32_t pt = ps ? ps->persistType : 2, it = ps && ps->maxIterations ? ps->maxIterations : 5;
+    uint32_t mods = ps ? ps->modulePersistFlags : 0, flag = 0;
     int *pend = malloc((size_t)(n ? n : 1) * sizeof *pend), np = 0;
+    Module **tm = malloc((size_t)(n ? n : 1) * sizeof *tm);
     LOCK;
-    if (!pend) e = E_Internal;
+    if (!pend || !tm) e = E_Internal;
     else if (getmod(h) != m) e = E_BadHandle;
     else
       for (int i = 0; i < n; i++) {
         int f = -1;
-        for (int g = KF[m->k]; g < KE[m->k]; g++)
+        tm[i] = sec[i] < 0 ? m : part(m, sec[i], &flag);
+        if (!tm[i] || (sec[i] >= 0 && !(mods & flag))) continue;
+        for (int g = KF[tm[i]->k]; g < KE[tm[i]->k]; g++)
           if (!strcmp(D[g].name, nm[i])) f = g;
         if (f >= 0 && D[f].type != T_CMD && ((D[f].acc & A_RW) != A_RW || keep(f, pt))) pend[np++] = i;
       }
@@ -1545,19 +1591,19 @@ API VmbError_t VmbSettingsLoad(VmbHandle_t h, const char *path, const VmbFeature
       int nf = 0;
       VmbError_t last = 0;
       for (int j = 0; j < np; j++) {
-        int i = pend[j], f = KF[m->k];
+        int i = pend[j], f = KF[tm[i]->k];
         while (strcmp(D[f].name, nm[i])) f++;
-        VmbError_t r = set_text(m, f, val[i], &cx);
+        VmbError_t r = set_text(tm[i], f, val[i], &cx);
         if (r) last = r, pend[nf++] = i;
       }
       np = nf;
       if (np && pass + 1 == it) e = last;
     }
     UNLOCK;
-    free(pend);
+    free(pend), free(tm);
   }
   for (int i = 0; i < n; i++) free(nm[i]), free(val[i]);
-  free(nm), free(val), free(txt);
+  free(nm), free(val), free(sec), free(txt);
   cx_run(&cx);
   return e;
 }

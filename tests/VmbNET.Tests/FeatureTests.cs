@@ -208,6 +208,31 @@ public class FeatureTests
     }
 
     [Fact]
+    public void CameraSettingsTakeInTheModulesThatTheyName()
+    {
+        using var system = IVmbSystem.Startup();
+        using var cam = system.OpenCameraByID("DEV_MONO_1");
+        var path = Path.Combine(Path.GetTempPath(), $"vmbnet-{Guid.NewGuid()}.xml");
+        var settings = new FeaturePersistSettings { Modules = FeaturePersistSettings.ModulesValues.Streams | FeaturePersistSettings.ModulesValues.LocalDevice };
+        try
+        {
+            cam.Stream.Features.StreamBufferHandlingMode = "NewestOnly";
+            cam.LocalDevice.Features.LocalBufferCount = 4;
+            cam.SaveSettings(path, settings);
+            cam.Stream.Features.StreamBufferHandlingMode = "OldestFirst";
+            cam.LocalDevice.Features.LocalBufferCount = 32;
+            cam.LoadSettings(path, new FeaturePersistSettings { Modules = FeaturePersistSettings.ModulesValues.None });
+            Assert.Equal(("OldestFirst", 32L), ((string)cam.Stream.Features.StreamBufferHandlingMode, (long)cam.LocalDevice.Features.LocalBufferCount));
+            cam.LoadSettings(path, settings);
+            Assert.Equal(("NewestOnly", 4L), ((string)cam.Stream.Features.StreamBufferHandlingMode, (long)cam.LocalDevice.Features.LocalBufferCount));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public void OtherModulesSaveAndLoadTheirSettings()
     {
         using var system = IVmbSystem.Startup();
