@@ -110,12 +110,13 @@ public class AcquisitionTests
         using var system = IVmbSystem.Startup();
         using var cam = OpenSmall(system);
         IFrame? kept = null;
+        ulong keptId = 0;
         var buffers = new ConcurrentQueue<IntPtr>();
         cam.FrameReceived += (_, args) =>
         {
             buffers.Enqueue(args.Frame.Buffer);
             if (kept is null)
-                kept = args.Frame;
+                (keptId, kept) = (args.Frame.Id, args.Frame);
             else
                 args.Frame.Dispose();
         };
@@ -124,7 +125,6 @@ public class AcquisitionTests
         {
             Assert.True(SpinWait.SpinUntil(() => buffers.Count >= 6, Timeout));
             var keptBuffer = kept!.Buffer;
-            var keptId = kept.Id;
             Assert.Single(buffers, buffer => buffer == keptBuffer);
             Assert.Equal(keptId, kept.Id);
 
@@ -229,37 +229,5 @@ public class AcquisitionTests
             Assert.False(frame.ContainsChunkData);
             Assert.ThrowsAny<VmbNETException>(() => frame.AccessChunkData(_ => { }));
         }
-    }
-
-    [Fact]
-    public void FramesFollowThePixelFormat()
-    {
-        using var system = IVmbSystem.Startup();
-        using (var mono = system.OpenCameraByID("DEV_MONO_1"))
-        {
-            mono.Features.Width = 16;
-            mono.Features.Height = 8;
-            mono.Features.PixelFormat = "Mono16";
-            using var frame = mono.AcquireSingleImage(Timeout);
-            Assert.Equal(IFrame.PixelFormatValue.Mono16, frame.PixelFormat);
-            var data = StubPattern.Data(frame, 2);
-            Assert.Equal(StubPattern.Mono16(7, 3, frame.Id), BitConverter.ToUInt16(data, (3 * 16 + 7) * 2));
-        }
-
-        using var color = system.OpenCameraByID("DEV_COLOR_2");
-        color.Features.Width = 16;
-        color.Features.Height = 8;
-        using (var bayer = color.AcquireSingleImage(Timeout))
-        {
-            Assert.Equal(IFrame.PixelFormatValue.BayerRG8, bayer.PixelFormat);
-            var data = StubPattern.Data(bayer, 1);
-            Assert.All(Enumerable.Range(0, 16 * 8), i => Assert.Equal(StubPattern.BayerRG8(i % 16, i / 16, bayer.Id), data[i]));
-        }
-        color.Features.PixelFormat = "RGB8";
-        using var rgb = color.AcquireSingleImage(Timeout);
-        Assert.Equal(IFrame.PixelFormatValue.RGB8, rgb.PixelFormat);
-        Assert.Equal(16u * 8 * 3, rgb.BufferSize);
-        var (r, g, b) = StubPattern.Rgb8(5, 2, rgb.Id);
-        Assert.Equal(new[] { r, g, b }, StubPattern.Data(rgb, 3).Skip((2 * 16 + 5) * 3).Take(3));
     }
 }

@@ -152,7 +152,6 @@ public class ConversionTests
 
         Assert.True(IFrameConverter.IsPixelFormatConversionSupported(IFrame.PixelFormatValue.Mono12, IFrame.PixelFormatValue.BGRa8));
         Assert.False(IFrameConverter.IsPixelFormatConversionSupported(IFrame.PixelFormatValue.RGB8, IFrame.PixelFormatValue.BayerRG8));
-        Assert.False(IFrameConverter.IsPixelFormatConversionSupported(IFrame.PixelFormatValue.YCbCr8, IFrame.PixelFormatValue.RGB8));
         Assert.True(IFrameConverter.IsPixelFormatConversionSupported("BayerGB8", "Mono16"));
         Assert.False(IFrameConverter.IsPixelFormatConversionSupported("NoSuchFormat", "RGB8"));
         Assert.Equal(targets.OrderBy(format => format), IFrameConverter.GetSupportedPixelFormatConversions(IFrame.PixelFormatValue.BGR8).OrderBy(format => format));

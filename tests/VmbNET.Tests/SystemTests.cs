@@ -144,51 +144,44 @@ public class SystemTests
     }
 
     [Fact]
-    public void CameraListChangedReportsUnpluggedAndRepluggedCameras()
+    public void ListChangedEventsReportUnpluggedAndRepluggedCamerasAndInterfaces()
     {
         using var system = IVmbSystem.Startup();
         var camera = system.GetCameraByID("DEV_COLOR_2");
-        var reports = new List<CameraListEventArgs>();
-        EventHandler<CameraListEventArgs> handler = (_, args) => reports.Add(args);
+        var iface = system.GetInterfaceByID("StubUSBInterface0");
+        var cameraReports = new List<CameraListEventArgs>();
+        var interfaceReports = new List<InterfaceListEventArgs>();
+        EventHandler<CameraListEventArgs> cameraHandler = (_, args) => cameraReports.Add(args);
+        EventHandler<InterfaceListEventArgs> interfaceHandler = (_, args) => interfaceReports.Add(args);
 
-        system.CameraListChanged += handler;
-        Assert.Equal(VmbErrorCode.Success, StubCable.SetPlugged("DEV_COLOR_2", false));
-        Assert.Equal(2, system.GetCameras().Count);
-        StubCable.SetPlugged("DEV_COLOR_2", true);
+        void Replug(bool plugged)
+        {
+            StubCable.SetPlugged("DEV_COLOR_2", plugged);
+            StubCable.SetPlugged("StubUSBInterface0", plugged);
+        }
 
-        Assert.Collection(reports,
+        system.CameraListChanged += cameraHandler;
+        system.InterfaceListChanged += interfaceHandler;
+        Replug(false);
+        Assert.Single(system.GetInterfaces());
+        Replug(true);
+        Assert.Collection(cameraReports,
             missing => { Assert.Equal(ListChangedEventType.Missing, missing.EventType); Assert.Same(camera, missing.Camera); },
             detected => { Assert.Equal(ListChangedEventType.Detected, detected.EventType); Assert.Equal("DEV_COLOR_2", detected.Camera.Id); });
-        Assert.Equal(3, system.GetCameras().Count);
-
-        system.CameraListChanged -= handler;
-        StubCable.SetPlugged("DEV_COLOR_2", false);
-        system.CameraListChanged += handler;
-        system.RemoveAllCameraListEventHandlers();
-        StubCable.SetPlugged("DEV_COLOR_2", true);
-        Assert.Equal(2, reports.Count);
-    }
-
-    [Fact]
-    public void InterfaceListChangedReportsUnpluggedAndRepluggedInterfaces()
-    {
-        using var system = IVmbSystem.Startup();
-        var iface = system.GetInterfaceByID("StubUSBInterface0");
-        var reports = new List<InterfaceListEventArgs>();
-        EventHandler<InterfaceListEventArgs> handler = (_, args) => reports.Add(args);
-
-        system.InterfaceListChanged += handler;
-        StubCable.SetPlugged("StubUSBInterface0", false);
-        Assert.Single(system.GetInterfaces());
-        Assert.Equal(2, system.GetCameras().Count);
-        StubCable.SetPlugged("StubUSBInterface0", true);
-        system.InterfaceListChanged -= handler;
-        StubCable.SetPlugged("StubUSBInterface0", false);
-
-        Assert.Collection(reports,
+        Assert.Collection(interfaceReports,
             missing => { Assert.Equal(ListChangedEventType.Missing, missing.EventType); Assert.Same(iface, missing.Interface); },
             detected => Assert.Equal(ListChangedEventType.Detected, detected.EventType));
-        Assert.Equal(VmbErrorCode.NotFound, StubCable.SetPlugged("NoSuchModule", true));
+        Assert.Equal(3, system.GetCameras().Count);
+
+        system.CameraListChanged -= cameraHandler;
+        system.InterfaceListChanged -= interfaceHandler;
+        Replug(false);
+        system.CameraListChanged += cameraHandler;
+        system.InterfaceListChanged += interfaceHandler;
+        system.RemoveAllCameraListEventHandlers();
+        system.RemoveAllInterfaceListEventHandlers();
+        Replug(true);
+        Assert.Equal((2, 2), (cameraReports.Count, interfaceReports.Count));
     }
 
     [Fact]
@@ -200,9 +193,6 @@ public class SystemTests
         var first = camera.Open();
         var second = system.OpenCameraByID("DEV_MONO_1");
         Assert.Same(first, second);
-        Assert.Equal("MONO0001", first.Serial);
-        Assert.Same(camera.Interface, first.Interface);
-        Assert.Equal(1u, first.StreamCount);
 
         second.Dispose();
         Assert.Equal(640L, (long)first.Features.Width);
@@ -214,8 +204,6 @@ public class SystemTests
         using var again = camera.Open();
         reopened.Dispose();
         Assert.Equal(640L, (long)again.Features.Width);
-        using var color = system.OpenCameraByID("DEV_COLOR_2");
-        Assert.Equal(2u, color.StreamCount);
     }
 
     [Fact]

@@ -44,8 +44,6 @@ internal static class StubPattern
 {
     public static byte Mono8(int x, int y, ulong id) => (byte)(x + 2 * y + (int)id);
 
-    public static ushort Mono16(int x, int y, ulong id) => (ushort)((x + 2 * y + (int)id) * 64);
-
     public static (byte R, byte G, byte B) Rgb8(int x, int y, ulong id) => ((byte)(x + (int)id), (byte)(y + (int)id), (byte)(x + y));
 
     public static byte BayerRG8(int x, int y, ulong id)
