@@ -198,7 +198,7 @@ internal class OpenCamera : IOpenCamera
         try
         {
             acquisitionBufferCountMaximum = Math.Max(
-                (uint)Math.Min(
+                (uint)Math.Max(
                     (long)OpenStream(0).Features.StreamAnnounceBufferMinimum,
                     acquisitionBufferCountMaximum),
                 acquisitionBufferCountMinimum);
@@ -249,7 +249,7 @@ internal class OpenCamera : IOpenCamera
         try
         {
             acquisitionBufferCount = Math.Max(
-                (uint)Math.Min(
+                (uint)Math.Max(
                     (long)OpenStream(0).Features.StreamAnnounceBufferMinimum,
                     acquisitionBufferCount),
                 frameCount);

@@ -146,6 +146,11 @@ namespace VmbNET
             private IEnumerator<(nint framebufferPtr, uint framebufferSize)>? _frameBufferPoolEnumerator;
 
             /// <summary>
+            /// Own frame buffer pools replaced by larger ones, kept until the frame buffers are deleted since cached deinterlaced images and returned frames still use them.
+            /// </summary>
+            private readonly List<IFrameBufferPool> _replacedFrameBufferPools = new();
+
+            /// <summary>
             /// The buffer size of the transformed image that is to be decoded, if no preallocated frame buffers are used and one needs to be allocated.
             /// </summary>
             private uint _bufferSize;
@@ -230,6 +235,8 @@ namespace VmbNET
                 if (0 != (_bufferCount))
                 {
                     _frameBufferPool?.Dispose();
+                    _replacedFrameBufferPools.ForEach(frameBufferPool => frameBufferPool.Dispose());
+                    _replacedFrameBufferPools.Clear();
                 }
 
                 if (_pixelPattern != null)
@@ -422,7 +429,10 @@ namespace VmbNET
                 if (_bufferCount != 0 && _bufferSize < bufferSize)
                 {
                     _bufferSize = bufferSize;
-                    _frameBufferPool?.Dispose();
+                    if (_frameBufferPool != null)
+                    {
+                        _replacedFrameBufferPools.Add(_frameBufferPool);
+                    }
                     _frameBufferPool = new SingleUseFrameBufferPool(_bufferCount, _bufferSize, 1, IFrameConverter.Logger);
                     _frameBufferPoolEnumerator = _frameBufferPool.GetEnumerator();
                 }

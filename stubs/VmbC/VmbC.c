@@ -21,6 +21,8 @@
  * under <Module Name="TransportLayer|Interface|LocalDevice|StreamN">, and loading restores only the
  * marked modules that its own flags name; RemoteDevice is the camera itself. Other handles save and
  * load their own module only.
+ * VmbCaptureStart refuses (InsufficientBufferCount) a stream with fewer announced frames than its
+ * StreamAnnounceBufferMinimum (2).
  *
  * Extra test export (a stand-in for a cable):
  *   int32_t VmbStubSetPlugged(const char* moduleId, VmbBool_t plugged)
@@ -69,7 +71,8 @@ typedef int32_t (*ChunkCb)(VmbHandle_t, void *);
 
 enum { E_Internal = -1, E_NotStarted = -2, E_NotFound = -3, E_BadHandle = -4, E_InvAccess = -6, E_BadParam = -7,
   E_MoreData = -9, E_WrongType = -10, E_InvValue = -11, E_Timeout = -12, E_InvCall = -15, E_IO = -20,
-  E_NoVVS = -21, E_InUse = -27, E_Xml = -29, E_InvAddr = -32, E_Already = -33, E_NoChunk = -34, E_TLNotFound = -37 };
+  E_NoVVS = -21, E_InUse = -27, E_Xml = -29, E_InvAddr = -32, E_Already = -33, E_NoChunk = -34, E_TLNotFound = -37,
+  E_InsBufCount = -41 };
 enum { T_INT = 1, T_FLOAT, T_ENUM, T_STR, T_BOOL, T_CMD, T_RAW };
 enum { A_R = 1, A_W = 2, A_RW = 3, A_V = 8 };
 enum { V_B = 1, V_E, V_G };
@@ -173,7 +176,7 @@ static const FDef D[NF] = {
   F(ChunkModeActive, K_CAM, T_BOOL, A_RW, V_E, 1, 0, "/ChunkDataControl", "Chunk Mode Active", "Appends chunk data to the frames.", 0, 0, NOEN),
   F(LUTValueAll, K_CAM, T_RAW, A_RW, V_G, 0, 0, "/LUTControl", "LUT Value All", "All values of the look-up table at once.", 0, 0, NOEN),
   F(StreamID, K_ST, T_STR, A_R, V_E, 0, 0, "/StreamInformation", "Stream ID", "Unique ID of the stream.", 0, 0, NOEN),
-  F(StreamAnnounceBufferMinimum, K_ST, T_INT, A_R, V_E, 0, 0, "/BufferHandlingControl", "Stream Announce Buffer Minimum", "Minimal number of buffers to announce.", 0, 0, NOEN, 0, BIG, 1, 1),
+  F(StreamAnnounceBufferMinimum, K_ST, T_INT, A_R, V_E, 0, 0, "/BufferHandlingControl", "Stream Announce Buffer Minimum", "Minimal number of buffers to announce.", 0, 0, NOEN, 0, BIG, 1, 2),
   F(StreamBufferAlignment, K_ST, T_INT, A_R, V_E, 0, 0, "/BufferHandlingControl", "Stream Buffer Alignment", "Alignment of the buffers in bytes.", "B", 0, NOEN, 0, BIG, 1, 1),
   F(StreamBufferHandlingMode, K_ST, T_ENUM, A_RW, V_E, 1, 0, "/BufferHandlingControl", "Stream Buffer Handling Mode", "Order in which buffers are delivered.", 0, 0, EN(E_bufh)),
   F(LocalDeviceID, K_LD, T_STR, A_R, V_E, 0, 0, "/DeviceInformation", "Local Device ID", "ID of the local device.", 0, 0, NOEN),
@@ -1220,6 +1223,7 @@ API VmbError_t VmbCaptureStart(VmbHandle_t h)
   LOCK;
   VmbError_t e;
   Stream *s = getst(h, &e);
+  if (!e && s->nfr < s->m.v[F_StreamAnnounceBufferMinimum].iv[0]) e = E_InsBufCount;
   if (!e) s->started = 1;
   UNLOCK;
   return e;

@@ -69,6 +69,9 @@ public class AcquisitionTests
 
         frames.ReleaseAllFramesAndClear();
         Assert.Empty(frames);
+
+        using var belowTheMinimum = cam.AcquireMultipleImages(1, allocationMode, Timeout);
+        AssertMono8(Assert.Single(belowTheMinimum));
     }
 
     [Fact]
@@ -161,6 +164,12 @@ public class AcquisitionTests
             cam.Features.AcquisitionStop();
             capture.TearDown();
         }
+
+        Assert.Equal("Attempted to start capturing but the buffer count is insufficient (check StreamAnnounceBufferMinimum feature).",
+            Assert.ThrowsAny<VmbNETException>(() => cam.PrepareCapture(ICapturingModule.AllocationModeValue.AllocAndAnnounceFrame, 1)).Message);
+        cam.Close();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
     }
 
     [Fact]

@@ -110,19 +110,22 @@ public class ConversionTests
     {
         using var system = IVmbSystem.Startup();
         using var frame = Acquire(system, "DEV_MONO_1", "Mono8", 32, 16);
-        using var converter = IFrameConverter.Create(IFrame.PixelFormatValue.Mono8, 4);
-        converter.SetDeinterlacingPixelPattern(new uint[,] { { 0, 1 }, { 2, 3 } });
-
-        for (uint index = 0; index < 4; index++)
+        foreach (var (format, bytes) in new[] { (IFrame.PixelFormatValue.Mono8, 1), (IFrame.PixelFormatValue.Mono16, 2) })
         {
-            var part = converter.Convert(frame, index);
-            Assert.Equal((16u, 8u), (part.Width, part.Height));
-            var data = StubPattern.Data(part, 1);
-            int px = (int)index % 2, py = (int)index / 2;
-            Assert.All(Enumerable.Range(0, 16 * 8), i =>
-                Assert.Equal(StubPattern.Mono8(2 * (i % 16) + px, 2 * (i / 16) + py, frame.Id), data[i]));
+            using var converter = IFrameConverter.Create(format, 4);
+            converter.SetDeinterlacingPixelPattern(new uint[,] { { 0, 1 }, { 2, 3 } });
+
+            for (uint index = 0; index < 4; index++)
+            {
+                var part = converter.Convert(frame, index);
+                Assert.Equal((16u, 8u), (part.Width, part.Height));
+                var data = StubPattern.Data(part, bytes);
+                int px = (int)index % 2, py = (int)index / 2;
+                Assert.All(Enumerable.Range(0, 16 * 8), i =>
+                    Assert.Equal(StubPattern.Mono8(2 * (i % 16) + px, 2 * (i / 16) + py, frame.Id), data[i * bytes + bytes - 1]));
+            }
+            Assert.ThrowsAny<VmbNETException>(() => converter.Convert(frame));
         }
-        Assert.ThrowsAny<VmbNETException>(() => converter.Convert(frame));
     }
 
     [Fact]

@@ -20,6 +20,7 @@ public class FeatureTests
         long width = cam.Features.Width;
         Assert.Equal(320L, width);
         Assert.Equal(320L, (long)cam.Features.Width.Value);
+        Assert.Equal((320L & 0xF0, 320L | 1), ((long)(cam.Features.Width.Value & 0xF0), (long)(cam.Features.Width.Value | 1)));
         Assert.Equal(320L, (long)cam.Features["Width"]);
         cam.Features.ExposureTime = 20000.0;
         Assert.Equal(20000.0, (double)cam.Features.ExposureTime);
@@ -50,7 +51,7 @@ public class FeatureTests
         using var cam = system.OpenCameraByID("DEV_COLOR_2");
 
         Assert.Equal(1L, (long)cam.Stream.Features.StreamBufferAlignment);
-        Assert.Equal(1L, (long)cam.OpenStream(1).Features.StreamAnnounceBufferMinimum);
+        Assert.Equal(2L, (long)cam.OpenStream(1).Features.StreamAnnounceBufferMinimum);
         cam.LocalDevice.Features.LocalBufferCount = 16;
         Assert.Equal(16L, (long)cam.LocalDevice.Features.LocalBufferCount);
         Assert.Equal("StubUSBTL", (string)system.GetTransportLayerByID("StubUSBTL").Features.TLID);

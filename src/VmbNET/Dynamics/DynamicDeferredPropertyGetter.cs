@@ -107,10 +107,10 @@ namespace VmbNET {
                     result = !some.Equals(other2);
                     break;
                 case ExpressionType.And:
-                    result = some && other2;
+                    result = some & other2;
                     break;
                 case ExpressionType.Or:
-                    result = some || other2;
+                    result = some | other2;
                     break;
                 case ExpressionType.Add:
                 case ExpressionType.AddAssign:

@@ -221,7 +221,15 @@ namespace VmbNET
                     _frameHandlers = frameHandlers;
                     _streamHandle = streamHandle;
                     _logger = logger;
-                    _vmbCAdapter.CaptureStart(_streamHandle);
+                    try
+                    {
+                        _vmbCAdapter.CaptureStart(_streamHandle);
+                    }
+                    catch
+                    {
+                        GC.SuppressFinalize(this);
+                        throw;
+                    }
 
                     _logger?.LogDebug($"Capturing started. Stream handle: {_streamHandle}");
                 }

@@ -103,12 +103,16 @@ namespace VmbNET {
     /// Destructor for this class.
     /// </summary>
     /// <remarks>
-    /// Do nothing since the buffer pool will gargabe collect itself once the
-    ///   <see cref="VmbNET.Stream"/>
-    ///   instance the buffer pool is utilized with destructs/deallocates
-    ///   itself.
+    /// Frees the frame buffers allocated so far; the garbage collector does
+    ///   not reclaim them. A later use of the pool allocates them anew.
     /// </remarks>
     public void Dispose() {
+      for (int i = 0; i < _buffers.Count; i++) {
+        if (_buffers[i].IsValueCreated) {
+          Marshal.FreeHGlobal(_buffers[i].Value);
+          _buffers[i] = new Lazy<nint>(AllocateBuffer);
+        }
+      }
     }
 
     /// <summary>
