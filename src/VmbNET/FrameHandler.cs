@@ -42,7 +42,7 @@ internal partial class FrameHandler : IFrameHandler, IDisposable
 
     private void FrameCallback(IntPtr cameraHandle, IntPtr streamHandle, IntPtr vmbCFrame)
     {
-        _frameReceiveCallback?.Invoke(Frame, _openCamera, (IStream)_stream);
+        _frameReceiveCallback?.Invoke(Frame, _openCamera, _stream);
         Frame.ReleaseIfDisposed();
     }
 

@@ -42,8 +42,8 @@ internal class ModuleDiscoveryEventSessionManager<TModule, TModuleListEventArgs>
                 try
                 {
                     var moduleEventString = _vmbCAdapter.FeatureEnumGet(_handle, _moduleEventFeatureName);
-                    var _moduleEventString = moduleEventString == "Unavailable" ? "Missing" : moduleEventString == "Available" ? "Detected" : moduleEventString; 
-                    if (!Enum.TryParse(_moduleEventString, out ListChangedEventType eventType))
+                    var eventTypeName = moduleEventString == "Unavailable" ? "Missing" : moduleEventString == "Available" ? "Detected" : moduleEventString; 
+                    if (!Enum.TryParse(eventTypeName, out ListChangedEventType eventType))
                     {
                         _logger?.LogError("Unrecognized event " + moduleEventString + " associated with " + _discoveryEventFeatureName);
                         eventType = ListChangedEventType.Unknown;

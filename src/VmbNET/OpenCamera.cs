@@ -37,8 +37,7 @@ internal class OpenCamera : IOpenCamera
             OpenStreamContextCounterMap = StreamHandles
                 .Select(streamHandle => new KeyValuePair<nint, int>(streamHandle, 0))
                 .ToDictionary(e => e.Key, e => e.Value);
-            const int index = 0;
-            nint streamHandle = StreamHandles[index];
+            nint streamHandle = StreamHandles[0];
             OpenStreamContextCounterMap[streamHandle]++;
             _openStreamMap[streamHandle] = new Stream(_vmbCAdapter, this, _logger) { Handle = streamHandle };
         }

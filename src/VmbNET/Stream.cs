@@ -108,7 +108,7 @@ namespace VmbNET {
     /// Loads this stream's features from the specified file path.
     /// </summary>
     /// <param name="xmlFilePath">
-    /// The file from which to load Vemba features.
+    /// The file from which to load Vimba features.
     /// </param>
     /// <param name="featurePersistSettings">
     /// Specifies behaviors adopted when loading or storing camera features.
@@ -122,7 +122,7 @@ namespace VmbNET {
     ///   specifed behaviors of "FeaturePersistSettings" type.
     /// </summary>
     /// <param name="xmlFilePath">
-    /// The file from which to load Vemba features.
+    /// The file from which to load Vimba features.
     /// </param>
     public void LoadSettings(string xmlFilePath) {
       LoadSettings(xmlFilePath, new FeaturePersistSettings());
@@ -132,7 +132,7 @@ namespace VmbNET {
     /// Stores this stream's features to the specified file path.
     /// </summary>
     /// <param name="xmlFilePath">
-    /// The file from which to load Vemba features.
+    /// The file from which to load Vimba features.
     /// </param>
     /// <param name="featurePersistSettings">
     /// Specifies behaviors adopted when storing or loading camera features.
@@ -146,7 +146,7 @@ namespace VmbNET {
     ///   specifed behaviors of "FeaturePersistSettings" type.
     /// </summary>
     /// <param name="xmlFilePath">
-    /// The file from which to load Vemba features.
+    /// The file from which to load Vimba features.
     /// </param>
     public void SaveSettings(string xmlFilePath) {
       SaveSettings(xmlFilePath, new FeaturePersistSettings());
@@ -295,7 +295,7 @@ namespace VmbNET {
     }
 
     /// <summary>
-    /// Destructor/finalizer of the Stream class that will close the Stream.
+    /// Decrements the stream's context count and closes the Stream once it reaches zero.
     /// </summary>
     public void Dispose() {
       using(new LockGuard(_openCamera.OpenStreamLockMap[Handle])) {

@@ -83,7 +83,7 @@ namespace VmbNET
         /// <returns>Frame instance.</returns>
         public IFrame WaitForFrame(TimeSpan timeout)
         {
-            using var loacker = new LockGuard(_waitForFrameLocker);
+            using var locker = new LockGuard(_waitForFrameLocker);
             if (!_areFramesQueued)
             {
                 RequeueFrames();
