@@ -52,9 +52,9 @@ public sealed class DynamicFeatureDictionary : DynamicObject
                 throw ex.InnerException!;
             }
         }
-        else if (_featureDictionary.TryGetValue(binder.Name, out var featureInfo))
+        else if (_featureDictionary.TryGetValue(binder.Name, out var feature))
         {
-            result = featureInfo;
+            result = feature;
         }
         else
         {
@@ -91,9 +91,9 @@ public sealed class DynamicFeatureDictionary : DynamicObject
                 throw ex.InnerException!;
             }
         }
-        else if (_featureDictionary.TryGetValue(binder.Name, out var featureInfo))
+        else if (_featureDictionary.TryGetValue(binder.Name, out var feature))
         {
-            result = args?.Length > 0 ? ((dynamic)featureInfo).TaskedRun(args[0]) : ((dynamic)featureInfo).Run();
+            result = args?.Length > 0 ? ((dynamic)feature).TaskedRun(args[0]) : ((dynamic)feature).Run();
         }
         else
         {
@@ -122,7 +122,7 @@ public sealed class DynamicFeatureDictionary : DynamicObject
         }
         catch (KeyNotFoundException)
         {
-            throw new VmbNETException(_logger, $"No such feature: {(string)indexes![0]}");
+            throw new VmbNETException(_logger, $"No such feature: {indexes![0]}");
         }
 
         return true;

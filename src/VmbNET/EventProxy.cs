@@ -47,7 +47,7 @@ internal class EventProxy<TEventArgs>
         }
         else
         {
-            throw new VmbNETException(eventProxy._logger, $"Event handler already registered");
+            throw new VmbNETException(eventProxy._logger, "Event handler already registered");
         }
 
         return eventProxy;
@@ -58,7 +58,7 @@ internal class EventProxy<TEventArgs>
         using var lockGuard = new LockGuard(eventProxy._eventHandlersLock);
         if (!eventProxy._eventHandlers.Contains(eventHandler))
         {
-            throw new VmbNETException(eventProxy._logger, $"Event handler to be removed was not registered");
+            throw new VmbNETException(eventProxy._logger, "Event handler to be removed was not registered");
         }
 
         if (eventProxy._eventHandlers.Count == 1)

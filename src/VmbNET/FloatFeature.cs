@@ -43,7 +43,7 @@ internal class FloatFeature : Feature, IFloatFeature
         {
             if (!HasIncrement)
             {
-                throw new VmbNETException(_logger, $"Attempted to get increment but feature has no increment");
+                throw new VmbNETException(_logger, "Attempted to get increment but feature has no increment");
             }
 
             return _increment;

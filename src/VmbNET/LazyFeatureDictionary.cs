@@ -67,9 +67,9 @@ namespace VmbNET
         {
             using (new LockGuard(_locker))
             {
-                if (_featureDictionary.TryGetValue(key, out var _value))
+                if (_featureDictionary.TryGetValue(key, out var feature))
                 {
-                    value = _value;
+                    value = feature;
                     return true;
                 }
                 {
@@ -77,7 +77,7 @@ namespace VmbNET
                     {
                         AddFeature(key);
                     } 
-                    catch (VmbException<FeatureError> _)
+                    catch (VmbException<FeatureError>)
                     {
                         value = null;
                         return false;

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 
 namespace VmbNET {
   /// <summary>
-  /// A reflected object instance of a sub-class of "InternalIFeature"
+  /// A reflected object instance of a sub-class of "IFeature"
   ///   that's meant to be passed as an argument of its "Convert" method.
   /// Creates an object of the proper specified "IFeature.TypeValue" and
   ///   wraps it.
@@ -16,7 +16,7 @@ namespace VmbNET {
 
     /// <summary>
     /// The concrete system types, which are each a sub-class of
-    ///   "InternalFeature".
+    ///   "Feature".
     /// </summary>
     private static readonly Dictionary<IFeature.TypeValue, Type> _featureTypeToSystemConcreteTypeMap =
       new Dictionary<IFeature.TypeValue, Type>{
@@ -33,7 +33,7 @@ namespace VmbNET {
 
     /// <summary>
     /// Map to the relevant constructor of a concrete system type, which are
-    ///   each a sub-class of "InternalFeature".
+    ///   each a sub-class of "Feature".
     /// </summary>
     private static readonly Dictionary<IFeature.TypeValue, ConstructorInfo> _featureConstructorMap =
       _featureTypeToSystemConcreteTypeMap.ToDictionary(
@@ -49,7 +49,7 @@ namespace VmbNET {
     /// <summary>
     /// Map to all available properties of a concrete system type as a
     ///   "PropertyInfo", which is each a sub-class of
-    ///   "InternalFeature".
+    ///   "Feature".
     /// </summary>
     private static readonly Dictionary<IFeature.TypeValue, Dictionary<string, PropertyInfo>> _featureTypeToPropertiesMap =
       _featureTypeToSystemConcreteTypeMap.ToDictionary(
@@ -64,7 +64,7 @@ namespace VmbNET {
 
     /// <summary>
     ///  Map to all available methods of a concrete system type as a
-    ///   "MethodInfo", which is each a sub-class of "InternalFeature".
+    ///   "MethodInfo", which is each a sub-class of "Feature".
     /// </summary>
     private static readonly Dictionary<IFeature.TypeValue, Dictionary<string, MethodInfo>> _featureTypeToMethodsMap =
       _featureTypeToSystemConcreteTypeMap.ToDictionary(
@@ -72,7 +72,7 @@ namespace VmbNET {
         keyValuePair => keyValuePair.Value.GetMethods(
           BindingFlags.Instance | BindingFlags.Public
         ).ToDictionary(
-          methodInfo => methodInfo.Name == "Run" ? methodInfo.GetParameters().Count() == 0 ? "Run" : "TaskedRun" : methodInfo.Name,
+          methodInfo => methodInfo.Name == "Run" ? methodInfo.GetParameters().Length == 0 ? "Run" : "TaskedRun" : methodInfo.Name,
           methodInfo => methodInfo
         )
       );
@@ -97,7 +97,7 @@ namespace VmbNET {
 
     /// <summary>
     /// The relevant constructor of this reflected type, which is a sub-class
-    ///   of "InternalFeature".
+    ///   of "Feature".
     /// </summary>
     /// <param name="type">
     /// The reflected type of "IFeature".
@@ -119,7 +119,7 @@ namespace VmbNET {
 
     /// <summary>
     /// Converts this reflected feature instance to an object that can be cast
-    ///   to "InternalFeature".
+    ///   to "Feature".
     /// </summary>
     /// <param name="type">
     /// The type to convert this reflected feature instance to.

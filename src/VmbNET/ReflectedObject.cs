@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 
 namespace VmbNET {
   /// <summary>
-  /// A reflected object instance of that's meant to be passed as an argument
+  /// A reflected object instance that's meant to be passed as an argument
   ///   of its "Convert" method.
   /// </summary>
   internal class ReflectedObject {
@@ -69,20 +69,18 @@ namespace VmbNET {
     /// </param>
     /// <param name="wasInvoked">
     /// Output parameter that indicates if the method was invoked or not. False
-    ///   if "type" is of type "bool" and the return value of the method is
-    ///   false; otherwise, true.
+    ///   if its return type did not match "invokeIfExclusivelyReturnTypeIsVoid";
+    ///   otherwise, true.
     /// </param>
     /// <exception cref="VmbNETException">
     /// Thrown if no "_actualObject" of a type of a sub-class of
-    ///   "InternalIFeature" method exists with the parameters "name",
+    ///   "IFeature" method exists with the parameters "name",
     ///   "arguments", or "type". Or if "type" isn't "void" and the corresponding
     ///   method's return type isn't of "typeof(object)" type or exactly "type".
     /// </exception>
     /// <returns>
-    /// Null if no "_actualObject" of a type of a sub-class of
-    ///   "InternalIFeature" method exists with the parameters "name",
-    ///   "arguments", or "type". Otherwise, returns the result of a call to a
-    ///   method that may be of "void".
+    /// Null if the method was not invoked (see "wasInvoked"). Otherwise,
+    ///   returns the result of a call to a method that may be of "void".
     /// </returns>
     public object? InvokeMethod(string name, object?[] arguments, Type type, bool invokeIfExclusivelyReturnTypeIsVoid, out bool wasInvoked) {
       if(!_methodMap.TryGetValue(name, out var method)) {
@@ -92,9 +90,9 @@ namespace VmbNET {
         wasInvoked = false;
         return null;
       }
-      int commandInvokerExpectedParameterCount = method.GetParameters().Length;
-      if(arguments.Length != commandInvokerExpectedParameterCount) {
-        throw new VmbNETException(_logger, $"Attempted to invoke a type \"{_systemType}\" object's method \"{name}\" with {arguments.Length} arguments, but {commandInvokerExpectedParameterCount} argument{(commandInvokerExpectedParameterCount != 1 ? "s" : "")} are required.");
+      int expectedParameterCount = method.GetParameters().Length;
+      if(arguments.Length != expectedParameterCount) {
+        throw new VmbNETException(_logger, $"Attempted to invoke a type \"{_systemType}\" object's method \"{name}\" with {arguments.Length} arguments, but {expectedParameterCount} argument{(expectedParameterCount != 1 ? "s" : "")} are required.");
       }
       if(type != typeof(object) && type != method.ReturnType && method.ReturnType.GetInterfaces().Contains(type) == false) {
         throw new VmbNETException(_logger, $"Method \"{name}\" of a type \"{_systemType}\" object has a return type of \"{method.ReturnType}\", not \"{type}\".");
@@ -121,7 +119,7 @@ namespace VmbNET {
     /// </param>
     /// <exception cref="VmbNETException">
     /// Thrown if no "_actualObject" of a type of a sub-class of
-    ///   "InternalIFeature" property exists with the parameter "name" or if
+    ///   "IFeature" property exists with the parameter "name" or if
     ///   that property is of "Get Only" accessability, or "type" doesn't
     ///   match the corresponding property's type.
     /// </exception>
@@ -154,7 +152,7 @@ namespace VmbNET {
     /// </param>
     /// <exception cref="VmbNETException">
     /// Thrown if no "_actualObject" of a type of a sub-class of
-    ///   "InternalIFeature" property exists with the parameter "name"
+    ///   "IFeature" property exists with the parameter "name"
     ///   or "type" doesn't match the corresponding property's type.
     /// </exception>
     public object? GetProperty(string name, Type type) {

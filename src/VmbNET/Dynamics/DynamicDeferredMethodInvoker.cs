@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq.Expressions;
 using Microsoft.Extensions.Logging;
-using static System.String;
 
 namespace VmbNET
 {
@@ -20,9 +19,7 @@ namespace VmbNET
             _reflectedObject = reflectedObject;
             _name = name;
             _args = args;
-            _wasInvoked = false;
-            _reflectedObject.Value.InvokeMethod(_name, _args, typeof(void), true, out var hasVoidReturned);
-            _wasInvoked = hasVoidReturned;
+            _reflectedObject.Value.InvokeMethod(_name, _args, typeof(void), true, out _wasInvoked);
             _logger = logger;
         }
 

@@ -74,17 +74,17 @@ namespace VmbNET {
 
         public override bool TryUnaryOperation(UnaryOperationBinder binder, out object? result)
         {
-            dynamic some = _reflectedObject.Value.GetProperty(_name, binder.ReturnType);
+            dynamic thisValue = _reflectedObject.Value.GetProperty(_name, binder.ReturnType);
             switch (binder.Operation)
             {
                 case ExpressionType.Not:
-                    result = !(bool)some;
+                    result = !(bool)thisValue;
                     break;
                 case ExpressionType.IsTrue:
-                    result = (bool)some;
+                    result = (bool)thisValue;
                     break;
                 case ExpressionType.IsFalse:
-                    result = !(bool)some;
+                    result = !(bool)thisValue;
                     break;
                 default:
                     throw new VmbNETException(_logger, $"Attempted an invalid unary operation \"{binder.Operation}\" on a property \"{_name}\".");
@@ -94,51 +94,51 @@ namespace VmbNET {
 
         public override bool TryBinaryOperation(BinaryOperationBinder binder, object arg, out object? result)
         {
-            dynamic some = _reflectedObject.Value.GetProperty(_name, binder.ReturnType);
+            dynamic thisValue = _reflectedObject.Value.GetProperty(_name, binder.ReturnType);
             bool isOtherObject = arg.GetType() == this.GetType();
             DynamicDeferredPropertyGetter? other = isOtherObject ? (DynamicDeferredPropertyGetter)arg : null;
-            dynamic other2 = isOtherObject ? other!._reflectedObject.Value.GetProperty(other!._name, binder.ReturnType) : arg;
+            dynamic argValue = isOtherObject ? other!._reflectedObject.Value.GetProperty(other!._name, binder.ReturnType) : arg;
             switch (binder.Operation)
             {
                 case ExpressionType.Equal:
-                    result = some.Equals(other2);
+                    result = thisValue.Equals(argValue);
                     break;
                 case ExpressionType.NotEqual:
-                    result = !some.Equals(other2);
+                    result = !thisValue.Equals(argValue);
                     break;
                 case ExpressionType.And:
-                    result = some & other2;
+                    result = thisValue & argValue;
                     break;
                 case ExpressionType.Or:
-                    result = some | other2;
+                    result = thisValue | argValue;
                     break;
                 case ExpressionType.Add:
                 case ExpressionType.AddAssign:
-                    result = some + other2;
+                    result = thisValue + argValue;
                     break;
                 case ExpressionType.Subtract:
                 case ExpressionType.SubtractAssign:
-                    result = some - other2;
+                    result = thisValue - argValue;
                     break;
                 case ExpressionType.Multiply:
                 case ExpressionType.MultiplyAssign:
-                    result = some * other2;
+                    result = thisValue * argValue;
                     break;
                 case ExpressionType.Divide:
                 case ExpressionType.DivideAssign:
-                    result = some / other2;
+                    result = thisValue / argValue;
                     break;
                 case ExpressionType.GreaterThan:
-                    result = some > other2;
+                    result = thisValue > argValue;
                     break;
                 case ExpressionType.LessThan:
-                    result = some < other2;
+                    result = thisValue < argValue;
                     break;
                 case ExpressionType.GreaterThanOrEqual:
-                    result = some >= other2;
+                    result = thisValue >= argValue;
                     break;
                 case ExpressionType.LessThanOrEqual:
-                    result = some <= other2;
+                    result = thisValue <= argValue;
                     break;
                 default:
                     throw new VmbNETException(_logger, $"Attempted an invalid binary operation \"{binder.Operation}\" on a property \"{_name}\".");
