@@ -100,7 +100,7 @@ namespace VmbNET {
     }
 
     /// <summary>
-    /// Destructor for this class.
+    /// Disposes this pool.
     /// </summary>
     /// <remarks>
     /// Frees the frame buffers allocated so far; the garbage collector does

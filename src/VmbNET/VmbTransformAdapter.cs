@@ -176,12 +176,12 @@ namespace VmbNET
             private VmbTransformTypes.PixelPattern? _pixelPattern;
 
             /// <summary>
-            /// The pixel pattern row count to determine the width reduction factor for the deinterlaced images.
+            /// The pixel pattern row count to determine the height reduction factor for the deinterlaced images.
             /// </summary>
             private int _pixelPatternRows;
 
             /// <summary>
-            /// The pixel pattern columns count to determine the height reduction factor for the deinterlaced images.
+            /// The pixel pattern columns count to determine the width reduction factor for the deinterlaced images.
             /// </summary>
             private int _pixelPatternCols;
 
@@ -241,7 +241,7 @@ namespace VmbNET
 
                 if (_pixelPattern != null)
                 {
-                    Marshal.FreeHGlobal((IntPtr)_pixelPattern.Value.frameIndices);
+                    Marshal.FreeHGlobal(_pixelPattern.Value.frameIndices);
                     _pixelPattern = null;
                 }
 
@@ -394,7 +394,7 @@ namespace VmbNET
                 else
                 {
                     // Pixel pattern will be updated
-                    Marshal.FreeHGlobal((IntPtr)_pixelPattern.Value.frameIndices);
+                    Marshal.FreeHGlobal(_pixelPattern.Value.frameIndices);
 
                     // Require new allocation of deinterlaced array
                     if (_deinterlacedImagesPtr != IntPtr.Zero
@@ -423,7 +423,7 @@ namespace VmbNET
             /// <exception cref="VmbNETException"></exception>
             private nint GetNextBuffer(VmbTransformTypes.ImageInfo imageInfo, uint allocationResizeFactor)
             {
-                uint bufferSize = (uint)(imageInfo.width * imageInfo.height * imageInfo.pixelInfo.bitsPerPixel * allocationResizeFactor / 8);
+                uint bufferSize = imageInfo.width * imageInfo.height * imageInfo.pixelInfo.bitsPerPixel * allocationResizeFactor / 8;
 
                 // (Re-)Allocate own heap buffers if needed
                 if (_bufferCount != 0 && _bufferSize < bufferSize)
@@ -628,7 +628,7 @@ namespace VmbNET
                     _interlacedFrameId = frame.Id;
                 }
 
-                image = Marshal.PtrToStructure<VmbTransformTypes.Image>(_deinterlacedImagesPtr + ((int)deinterlacedFrameIndex * Marshal.SizeOf<VmbTransformTypes.Image>()));
+                image = Marshal.PtrToStructure<VmbTransformTypes.Image>(_deinterlacedImagesPtr + (deinterlacedFrameIndex * Marshal.SizeOf<VmbTransformTypes.Image>()));
 
                 IntPtr imageBuffer;
                 VmbTransformTypes.ImageInfo imageInfo;
@@ -843,16 +843,14 @@ namespace VmbNET
                 {
                     deinterlacedImage.buffer = GetNextBuffer(deinterlacedImage.imageInfo, 2);
 
-                    IntPtr bufferPtr = _deinterlacedImagesPtr + (int)i * Marshal.SizeOf<VmbTransformTypes.Image>();
+                    IntPtr imagePtr = _deinterlacedImagesPtr + (int)i * Marshal.SizeOf<VmbTransformTypes.Image>();
 
-                    Marshal.StructureToPtr<VmbTransformTypes.Image>(deinterlacedImage, bufferPtr, false);
-                    Marshal.WriteIntPtr(deinterlacedImagesPtr, (int)((uint)IntPtr.Size * i), bufferPtr);
+                    Marshal.StructureToPtr<VmbTransformTypes.Image>(deinterlacedImage, imagePtr, false);
+                    Marshal.WriteIntPtr(deinterlacedImagesPtr, (int)((uint)IntPtr.Size * i), imagePtr);
                 }
 
-                VmbTransformTypes.PixelPattern pixelPattern = _pixelPattern.Value;
-
                 ThrowExceptionOnFailure<TransformError>(_deinterlaceFrameExceptionParameters, IVmbTransformAdapter.Logger)(
-                    VmbTransform.DeinterlaceImage(ref image, (IntPtr)pixelPattern.frameIndices, deinterlacedImagesPtr, _deinterlacedFrameCount));
+                    VmbTransform.DeinterlaceImage(ref image, _pixelPattern.Value.frameIndices, deinterlacedImagesPtr, _deinterlacedFrameCount));
 
                 Marshal.FreeHGlobal(deinterlacedImagesPtr);
             }

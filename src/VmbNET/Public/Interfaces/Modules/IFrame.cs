@@ -127,7 +127,7 @@ public interface IFrame : IDisposable
         Raw = 2,
         File = 3,
         JPEG = 5,
-        PEG2000 = 6,
+        JPEG2000 = 6,
         H264 = 7,
         ChunkOnly = 8,
         DeviceSpecific = 9,
