@@ -28,9 +28,9 @@ internal partial class FrameHandler : IFrameHandler, IDisposable
     public void RegisterCallback(Action<Frame, IOpenCamera, IStream> frameReceiveCallback)
     {
         _frameReceiveCallback = frameReceiveCallback;
-        VmbInvalidationCallback vmbInvalidationCallback = FrameCallback;
-        FrameCallbackPtr = Marshal.GetFunctionPointerForDelegate(vmbInvalidationCallback);
-        _frameCallbackHandle = GCHandle.Alloc(vmbInvalidationCallback);
+        VmbFrameCallback frameCallback = FrameCallback;
+        FrameCallbackPtr = Marshal.GetFunctionPointerForDelegate(frameCallback);
+        _frameCallbackHandle = GCHandle.Alloc(frameCallback);
     }
 
     public void UnregisterCallback()

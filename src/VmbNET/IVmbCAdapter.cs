@@ -12,7 +12,7 @@ internal abstract partial class IVmbCAdapter
     /// <summary>
     /// Start the Vimba X API.
     /// </summary>
-    /// <param name="configPaths"> List of paths that will be searched for Transport Layers and <see cref="PersistCameraSettings"/> files on startup. </param>
+    /// <param name="configPaths"> List of paths that will be searched for Transport Layers and <see cref="FeaturePersistSettings"/> files on startup. </param>
     /// <exception cref="VmbException{T}"/>
     /// <exception cref="VmbNETException"/>
     public abstract void Startup(IEnumerable<string> configPaths = null);
@@ -45,7 +45,7 @@ internal abstract partial class IVmbCAdapter
     public abstract IEnumerable<TransportLayer> TransportLayerList();
 
     /// <summary>
-    /// Creates a <see cref="FeatureInvalidationSession"/> by registering the supplied feature invalidation callback.
+    /// Creates a <see cref="IFeatureInvalidationSession"/> by registering the supplied feature invalidation callback.
     /// </summary>
     /// <typeparam name="TSourceError">Error type for error messages.</typeparam>
     /// <param name="handle">Handle for module to register to.</param>
@@ -450,7 +450,7 @@ internal abstract partial class IVmbCAdapter
     /// </summary>
     /// <param name="handle"> Handle to camera to apply settings to.</param>
     /// <param name="xmlFilePath"> Path to load settings from.</param>
-    /// <param name="featurePersistSettings"> <see cref="PersistCameraSettings"/> </param>
+    /// <param name="featurePersistSettings"> <see cref="FeaturePersistSettings"/> </param>
     /// <exception cref="VmbException{T}"/>
     /// <exception cref="VmbNETException"/>
     public abstract void SettingsLoad(IntPtr handle, string xmlFilePath, FeaturePersistSettings featurePersistSettings);
@@ -460,7 +460,7 @@ internal abstract partial class IVmbCAdapter
     /// </summary>
     /// <param name="handle"> Handle to camera to save settings from.&gt;</param>
     /// <param name="xmlFilePath"> Path to save settings to. </param>
-    /// <param name="featurePersistSettings"> <see cref="PersistCameraSettings"/> </param>
+    /// <param name="featurePersistSettings"> <see cref="FeaturePersistSettings"/> </param>
     /// <exception cref="VmbException{T}"/>
     /// <exception cref="VmbNETException"/>
     public abstract void SettingsSave(IntPtr handle, string xmlFilePath, FeaturePersistSettings featurePersistSettings);

@@ -116,10 +116,16 @@ internal struct Frame
 }
 
 /// <summary>
-/// Callback VmbC calls when a feature was invalidated; also the shape of the frame callback (camera handle, stream handle, frame).
+/// Callback VmbC calls when a feature was invalidated.
 /// </summary>
 [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 internal delegate void VmbInvalidationCallback(IntPtr handle, IntPtr name, IntPtr context);
+
+/// <summary>
+/// Callback VmbC calls when a queued frame was filled.
+/// </summary>
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+internal delegate void VmbFrameCallback(IntPtr cameraHandle, IntPtr streamHandle, IntPtr frame);
 
 /// <summary>
 /// Callback VmbC calls with a feature access handle to the chunk data of a frame.

@@ -830,18 +830,18 @@ namespace VmbNET
 
             return interfaceInfos.Select(interfaceInfo =>
                 {
-                    bool hasInterface = this._transportLayerCache.TryGetValue(
+                    bool hasTransportLayer = this._transportLayerCache.TryGetValue(
                         interfaceInfo.transportLayerHandle,
                         out TransportLayer transportLayer);
 
                     return new
                     {
-                        hasInterface,
+                        hasTransportLayer,
                         interfaceInfo,
                         transportLayer
                     };
                 })
-                .Where(t => t.hasInterface)
+                .Where(t => t.hasTransportLayer)
                 .Select(t => new Interface(this, this._cameraCacheProvider, _logger)
                 {
                     Id = GetAnsiString(t.interfaceInfo.id),
@@ -1886,7 +1886,7 @@ namespace VmbNET
                 params object[] args) where TSourceError : struct =>
             (error) =>
             {
-                if ((int)error == 0 ||
+                if (error == VmbErrorCode.Success ||
                     excludedErrorCodes.Contains(error))
                 {
                     return error;
@@ -1956,10 +1956,10 @@ namespace VmbNET
 
             int hardwarePointerSize = Marshal.SizeOf<IntPtr>();
             List<IntPtr> streamHandles = new List<IntPtr>();
-            for (int count = 0; count < (long)vmbCameraInfo.streamCount; count++)
+            for (int index = 0; index < vmbCameraInfo.streamCount; index++)
             {
                 streamHandles.Add(
-                    Marshal.PtrToStructure<IntPtr>(vmbCameraInfo.streamHandles + count * hardwarePointerSize));
+                    Marshal.PtrToStructure<IntPtr>(vmbCameraInfo.streamHandles + index * hardwarePointerSize));
             }
 
             return new OpenCamera(camera, this, streamHandles, _logger)
@@ -2082,7 +2082,7 @@ namespace VmbNET
             private readonly IntPtr _handle;
             private readonly string _featureName;
             private readonly Action _featureChangedCallback;
-            private readonly VmbCTypes.VmbInvalidationCallback _invalidationCallbackPtr;
+            private readonly VmbCTypes.VmbInvalidationCallback _invalidationCallbackDelegate;
             private GCHandle _invalidationCallbackHandle;
 
             public FeatureInvalidationSession(IntPtr handle, string featureName, Action featureChangedCallback)
@@ -2091,15 +2091,15 @@ namespace VmbNET
                 _featureName = featureName;
                 _featureChangedCallback = featureChangedCallback;
 
-                _invalidationCallbackPtr = InvalidationCallback;
-                _invalidationCallbackHandle = GCHandle.Alloc(_invalidationCallbackPtr);
+                _invalidationCallbackDelegate = InvalidationCallback;
+                _invalidationCallbackHandle = GCHandle.Alloc(_invalidationCallbackDelegate);
 
                 ThrowExceptionOnFailure<TSourceError>(
                     _featureInvalidationRegisterExceptionParameters, _logger, _featureName)(
                         VmbC.FeatureInvalidationRegister(
                             _handle,
                             _featureName,
-                            Marshal.GetFunctionPointerForDelegate(_invalidationCallbackPtr),
+                            Marshal.GetFunctionPointerForDelegate(_invalidationCallbackDelegate),
                             IntPtr.Zero));
             }
 
@@ -2115,7 +2115,7 @@ namespace VmbNET
                             VmbC.FeatureInvalidationUnregister(
                                 _handle,
                                 _featureName,
-                                Marshal.GetFunctionPointerForDelegate(_invalidationCallbackPtr)));
+                                Marshal.GetFunctionPointerForDelegate(_invalidationCallbackDelegate)));
                 }
                 finally
                 {
