@@ -2,7 +2,7 @@
  * VmbImageTransform.c - a plain stand-in for the VmbImageTransform library, used by VmbNET's tests and
  * example through P/Invoke ([DllImport("VmbImageTransform")]). It converts a small set of pixel formats
  * and is NOT the maker's code: it was written from the C# callers (VmbTransformImports.cs,
- * TransformTypes.cs, VmbTransformAdapter.cs) only.
+ * VmbTransformTypes.cs, VmbTransformAdapter.cs) only.
  *
  * Sources: Mono8, Mono10/12/14/16 (unpacked little-endian uint16, LSB aligned), BayerRG8/GR8/GB8/BG8,
  *          RGB8, BGR8, RGBa8, BGRa8.
