@@ -13,7 +13,15 @@ internal class Acquisition : IAcquisition
     {
         _openCamera = openCamera;
         _streamCapture = stream.PrepareCapture(allocationMode, bufferCount);
-        _openCamera.Features.AcquisitionStart();
+        try
+        {
+            _openCamera.Features.AcquisitionStart();
+        }
+        catch
+        {
+            _streamCapture?.Dispose();
+            throw;
+        }
     }
 
     /// <summary>

@@ -42,7 +42,16 @@ internal class EventProxy<TEventArgs>
             eventProxy.Event += eventHandler;
             if (eventProxy._eventHandlers.Count == 1)
             {
-                eventProxy._eventSessionManager.StartSession(eventProxy);
+                try
+                {
+                    eventProxy._eventSessionManager.StartSession(eventProxy);
+                }
+                catch
+                {
+                    eventProxy.Event -= eventHandler;
+                    eventProxy._eventHandlers.Remove(eventHandler);
+                    throw;
+                }
             }
         }
         else

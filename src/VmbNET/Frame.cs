@@ -69,6 +69,7 @@ internal class Frame : IFrame
 
     public void ReleaseIfDisposed()
     {
+        using var lockGuard = new LockGuard(_locker);
         if (_disposed)
         {
             Release();

@@ -56,6 +56,10 @@ internal partial class FrameHandler : IFrameHandler, IDisposable
         {
             return e.ErrorCode;
         }
+        catch (Exception)
+        {
+            return VmbErrorCode.UserCallbackException;
+        }
 
         return VmbErrorCode.Success;
     }
@@ -167,8 +171,14 @@ internal partial class FrameHandler : IFrameHandler, IDisposable
         VmbChunkAccessCallback vmbChunkAccessCallback = ChunkAccessCallback;
         IntPtr pvmbChunkAccessCallback = Marshal.GetFunctionPointerForDelegate(vmbChunkAccessCallback);
         GCHandle ChunkAccessCallbackHandle = GCHandle.Alloc(vmbChunkAccessCallback);
-        ChunkDataAccess(pvmbChunkAccessCallback);
-        ChunkAccessCallbackHandle.Free();
-        _chunkAccessAction = null;
+        try
+        {
+            ChunkDataAccess(pvmbChunkAccessCallback);
+        }
+        finally
+        {
+            ChunkAccessCallbackHandle.Free();
+            _chunkAccessAction = null;
+        }
     }
 }

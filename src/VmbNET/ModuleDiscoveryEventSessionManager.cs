@@ -60,7 +60,7 @@ internal class ModuleDiscoveryEventSessionManager<TModule, TModuleListEventArgs>
             }
             catch (VmbException<FeatureError> e)
             {
-                _logger?.LogError("Attempted to get module ID associated with " + _discoveryEventFeatureName + " but received an error.", e.ErrorCode);
+                _logger?.LogError("Attempted to get module ID associated with " + _discoveryEventFeatureName + " but received error " + e.ErrorCode);
                 eventProxy.InvokeEventHandlers(this, _moduleListEventArgsCreator.Create(null, ListChangedEventType.Unknown));
             }
         });
@@ -69,9 +69,15 @@ internal class ModuleDiscoveryEventSessionManager<TModule, TModuleListEventArgs>
 
     public void StopSession()
     {
-        SetEventNotificationState("Off");
-        _featureInvalidationSession!.Dispose();
-        _featureInvalidationSession = null;
+        try
+        {
+            SetEventNotificationState("Off");
+        }
+        finally
+        {
+            _featureInvalidationSession?.Dispose();
+            _featureInvalidationSession = null;
+        }
         _logger?.LogDebug("Session stopped");
     }
 

@@ -227,9 +227,14 @@ internal class OpenCamera : IOpenCamera
         try
         {
             Features.AcquisitionStart();
-            IFrame? frame = streamCapture?.WaitForFrame(timeout);
-            Features.AcquisitionStop();
-            return frame;
+            try
+            {
+                return streamCapture?.WaitForFrame(timeout);
+            }
+            finally
+            {
+                Features.AcquisitionStop();
+            }
         }
         finally
         {
@@ -279,9 +284,15 @@ internal class OpenCamera : IOpenCamera
         {
             Features.AcquisitionStart();
             var frames = new List<IFrame>();
-            for (uint i = 0; i < frameCount; i++)
-                frames.Add(streamCapture?.WaitForFrame(timeout));
-            Features.AcquisitionStop();
+            try
+            {
+                for (uint i = 0; i < frameCount; i++)
+                    frames.Add(streamCapture?.WaitForFrame(timeout));
+            }
+            finally
+            {
+                Features.AcquisitionStop();
+            }
             return new FrameList(frames);
         }
         finally
@@ -327,8 +338,11 @@ internal class OpenCamera : IOpenCamera
     {
         using (new LockGuard(_camera.OpenCameraLock))
         {
-            RemoveAllFrameEventHandlers();
-            OpenStream(0).Dispose();
+            if (StreamCount > 0)
+            {
+                RemoveAllFrameEventHandlers();
+                OpenStream(0).Dispose();
+            }
             _vmbCAdapter.CameraClose(Handle);
             _camera.OpenCameraContextCounter = 0;
             _camera.RemoveOpenCamera();

@@ -40,8 +40,8 @@ namespace VmbNET {
     /// <returns>
     /// An address pointing to the frame buffer allocated.
     /// </returns>
-    private nint AllocateBuffer() {
-      var buffer = Marshal.AllocHGlobal((int)_bufferSize);
+    private unsafe nint AllocateBuffer() {
+      var buffer = (nint)NativeMemory.AlignedAlloc(_bufferSize, _bufferAlignment);
       _logger?.LogDebug($"Allocated frame buffer. Address: {buffer}, size: {_bufferSize}");
       return buffer;
     }
@@ -106,10 +106,10 @@ namespace VmbNET {
     /// Frees the frame buffers allocated so far; the garbage collector does
     ///   not reclaim them. A later use of the pool allocates them anew.
     /// </remarks>
-    public void Dispose() {
+    public unsafe void Dispose() {
       for (int i = 0; i < _buffers.Count; i++) {
         if (_buffers[i].IsValueCreated) {
-          Marshal.FreeHGlobal(_buffers[i].Value);
+          NativeMemory.AlignedFree((void*)_buffers[i].Value);
           _buffers[i] = new Lazy<nint>(AllocateBuffer);
         }
       }

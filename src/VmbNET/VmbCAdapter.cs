@@ -2094,13 +2094,21 @@ namespace VmbNET
                 _invalidationCallbackDelegate = InvalidationCallback;
                 _invalidationCallbackHandle = GCHandle.Alloc(_invalidationCallbackDelegate);
 
-                ThrowExceptionOnFailure<TSourceError>(
-                    _featureInvalidationRegisterExceptionParameters, _logger, _featureName)(
-                        VmbC.FeatureInvalidationRegister(
-                            _handle,
-                            _featureName,
-                            Marshal.GetFunctionPointerForDelegate(_invalidationCallbackDelegate),
-                            IntPtr.Zero));
+                try
+                {
+                    ThrowExceptionOnFailure<TSourceError>(
+                        _featureInvalidationRegisterExceptionParameters, _logger, _featureName)(
+                            VmbC.FeatureInvalidationRegister(
+                                _handle,
+                                _featureName,
+                                Marshal.GetFunctionPointerForDelegate(_invalidationCallbackDelegate),
+                                IntPtr.Zero));
+                }
+                catch
+                {
+                    _invalidationCallbackHandle.Free();
+                    throw;
+                }
             }
 
             private void InvalidationCallback(IntPtr handle, IntPtr name, IntPtr context) => 

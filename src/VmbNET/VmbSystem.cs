@@ -409,7 +409,7 @@ namespace VmbNET
                     // Camera found in VmbC but not in camera cache, possible race condition, we add it for caching.
                     // VmbC shouldn't return a camera with a null interface
                     cachedCameraCandidate = foundCameraCandidate;
-                    _cameraCache.Add(cameraId, cachedCameraCandidate);
+                    _cameraCache.Add(cachedCameraCandidate.IdExtended, cachedCameraCandidate);
                 }
                 else if (cachedCameraCandidate != null)
                 {

@@ -837,22 +837,26 @@ namespace VmbNET
             private void GetDeinterlacedImages(VmbTransformTypes.Image image, VmbTransformTypes.Image deinterlacedImage)
             {
                 var deinterlacedImagesPtr = Marshal.AllocHGlobal((int)_deinterlacedFrameCount * IntPtr.Size);
-
-                // Allocate and set all needed deinterlaced images structs in the array
-                for (uint i = 0; i < _deinterlacedFrameCount; i++)
+                try
                 {
-                    deinterlacedImage.buffer = GetNextBuffer(deinterlacedImage.imageInfo, 2);
+                    // Allocate and set all needed deinterlaced images structs in the array
+                    for (uint i = 0; i < _deinterlacedFrameCount; i++)
+                    {
+                        deinterlacedImage.buffer = GetNextBuffer(deinterlacedImage.imageInfo, 2);
 
-                    IntPtr imagePtr = _deinterlacedImagesPtr + (int)i * Marshal.SizeOf<VmbTransformTypes.Image>();
+                        IntPtr imagePtr = _deinterlacedImagesPtr + (int)i * Marshal.SizeOf<VmbTransformTypes.Image>();
 
-                    Marshal.StructureToPtr<VmbTransformTypes.Image>(deinterlacedImage, imagePtr, false);
-                    Marshal.WriteIntPtr(deinterlacedImagesPtr, (int)((uint)IntPtr.Size * i), imagePtr);
+                        Marshal.StructureToPtr<VmbTransformTypes.Image>(deinterlacedImage, imagePtr, false);
+                        Marshal.WriteIntPtr(deinterlacedImagesPtr, (int)((uint)IntPtr.Size * i), imagePtr);
+                    }
+
+                    ThrowExceptionOnFailure<TransformError>(_deinterlaceFrameExceptionParameters, IVmbTransformAdapter.Logger)(
+                        VmbTransform.DeinterlaceImage(ref image, _pixelPattern.Value.frameIndices, deinterlacedImagesPtr, _deinterlacedFrameCount));
                 }
-
-                ThrowExceptionOnFailure<TransformError>(_deinterlaceFrameExceptionParameters, IVmbTransformAdapter.Logger)(
-                    VmbTransform.DeinterlaceImage(ref image, _pixelPattern.Value.frameIndices, deinterlacedImagesPtr, _deinterlacedFrameCount));
-
-                Marshal.FreeHGlobal(deinterlacedImagesPtr);
+                finally
+                {
+                    Marshal.FreeHGlobal(deinterlacedImagesPtr);
+                }
             }
             #endregion
         }

@@ -146,7 +146,12 @@ public class AcquisitionTests
         {
             () => cam.PrepareCapture(),
             () => cam.PrepareCapture(ICapturingModule.AllocationModeValue.AllocAndAnnounceFrame, 3),
-            () => cam.PrepareCapture(new SingleUseFrameBufferPool(3, cam.PayloadSize, cam.StreamAlignment, null)),
+            () =>
+            {
+                var pool = new SingleUseFrameBufferPool(3, cam.PayloadSize, 4096, null);
+                Assert.All(pool, buffer => Assert.Equal(0, buffer.Pointer % 4096));
+                return cam.PrepareCapture(pool);
+            },
         };
 
         foreach (var prepare in captures)
@@ -178,6 +183,7 @@ public class AcquisitionTests
         using var system = IVmbSystem.Startup();
         using var cam = system.OpenCameraByID("DEV_MONO_1");
 
+        Assert.Throws<VmbTimeoutException>(() => cam.AcquireMultipleImages(10, TimeSpan.Zero));
         using var capture = cam.PrepareCapture();
         Assert.Throws<VmbTimeoutException>(() => capture.WaitForFrame(TimeSpan.FromMilliseconds(100)));
     }
@@ -227,6 +233,8 @@ public class AcquisitionTests
             Assert.True(frame.ContainsChunkData);
             Assert.Equal((long)frame.Id, chunkFrameId);
             Assert.Equal(32L, chunkWidth);
+            Assert.Equal("Attempted to access chunk data but the user callback threw an exception.",
+                Assert.ThrowsAny<VmbNETException>(() => frame.AccessChunkData(_ => throw new InvalidOperationException())).Message);
         }
 
         cam.Features.ChunkModeActive = false;

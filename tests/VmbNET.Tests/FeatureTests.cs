@@ -29,6 +29,8 @@ public class FeatureTests
         Assert.Equal(320L * 480 * 2, (long)cam.Features.PayloadSize);
         cam.Features.DeviceUserID = "bench";
         Assert.Equal("bench", (string)cam.Features.DeviceUserID);
+        string? noUserId = null;
+        Assert.Equal((false, true), ((bool)(cam.Features.DeviceUserID.Value == noUserId), (bool)(cam.Features.DeviceUserID.Value != noUserId)));
         cam.Features.ReverseX = true;
         Assert.True((bool)cam.Features.ReverseX);
         cam.Features.LUTValueAll = new List<byte> { 1, 2, 3 };
@@ -169,6 +171,10 @@ public class FeatureTests
         ((IFeature)cam.Features.PayloadSize).RemoveAllChangedEventHandlers();
         cam.Features.Width = 160;
         Assert.Equal(2, changed.Count);
+
+        cam.Close();
+        Assert.ThrowsAny<VmbNETException>(() => width.Changed += typedHandler);
+        Assert.ThrowsAny<VmbNETException>(() => width.Changed -= typedHandler);
     }
 
     [Fact]

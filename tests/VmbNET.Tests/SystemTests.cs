@@ -164,6 +164,7 @@ public class SystemTests
         system.InterfaceListChanged += interfaceHandler;
         Replug(false);
         Assert.Single(system.GetInterfaces());
+        Assert.DoesNotContain(system.GetCameras(), cached => cached.Id == "DEV_COLOR_2");
         Replug(true);
         Assert.Collection(cameraReports,
             missing => { Assert.Equal(ListChangedEventType.Missing, missing.EventType); Assert.Same(camera, missing.Camera); },
@@ -172,6 +173,7 @@ public class SystemTests
             missing => { Assert.Equal(ListChangedEventType.Missing, missing.EventType); Assert.Same(iface, missing.Interface); },
             detected => Assert.Equal(ListChangedEventType.Detected, detected.EventType));
         Assert.Equal(3, system.GetCameras().Count);
+        Assert.Same(cameraReports[1].Camera, system.GetCameraByID("DEV_COLOR_2"));
 
         system.CameraListChanged -= cameraHandler;
         system.InterfaceListChanged -= interfaceHandler;
@@ -216,5 +218,8 @@ public class SystemTests
         using var readOnly = camera.Open(ICameraInfo.AccessModeValue.Read);
         Assert.Equal(320L, (long)readOnly.Features.Width);
         Assert.ThrowsAny<VmbNETException>(() => readOnly.Features.Width = 160);
+        Assert.ThrowsAny<VmbNETException>(() => readOnly.StartFrameAcquisition());
+        // No capture is left prepared: a new one with fewer buffers than the stream's minimum is refused
+        Assert.ThrowsAny<VmbNETException>(() => readOnly.PrepareCapture(ICapturingModule.AllocationModeValue.AllocAndAnnounceFrame, 1));
     }
 }

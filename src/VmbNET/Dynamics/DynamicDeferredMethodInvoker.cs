@@ -97,7 +97,7 @@ namespace VmbNET
         public override bool TryBinaryOperation(BinaryOperationBinder binder, object arg, out dynamic result)
         {
             dynamic? thisResult = _reflectedObject.Value.InvokeMethod(_name, _args, binder.ReturnType, false, out _);
-            dynamic? argResult = (arg.GetType() == GetType()) ? ((DynamicDeferredMethodInvoker) arg)._reflectedObject.Value.InvokeMethod(((DynamicDeferredMethodInvoker) arg)._name, ((DynamicDeferredMethodInvoker) arg)._args, binder.ReturnType, false, out _) : arg;
+            dynamic? argResult = (arg?.GetType() == GetType()) ? ((DynamicDeferredMethodInvoker) arg)._reflectedObject.Value.InvokeMethod(((DynamicDeferredMethodInvoker) arg)._name, ((DynamicDeferredMethodInvoker) arg)._args, binder.ReturnType, false, out _) : arg;
             switch (binder.Operation)
             {
                 case ExpressionType.Equal:

@@ -95,7 +95,7 @@ namespace VmbNET {
         public override bool TryBinaryOperation(BinaryOperationBinder binder, object arg, out object? result)
         {
             dynamic thisValue = _reflectedObject.Value.GetProperty(_name, binder.ReturnType);
-            bool isOtherObject = arg.GetType() == this.GetType();
+            bool isOtherObject = arg?.GetType() == this.GetType();
             DynamicDeferredPropertyGetter? other = isOtherObject ? (DynamicDeferredPropertyGetter)arg : null;
             dynamic argValue = isOtherObject ? other!._reflectedObject.Value.GetProperty(other!._name, binder.ReturnType) : arg;
             switch (binder.Operation)
